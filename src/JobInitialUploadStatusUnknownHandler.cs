@@ -1,0 +1,6 @@
+using System;
+
+namespace RenriNex
+{
+    internal delegate void JobInitialUploadStatusUnknownHandler(Guid projectId, Guid threadId);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace RenriNex
+{
+    public delegate void LoginFinishedHandler(Exception ex);
+}

@@ -1,0 +1,29 @@
+using System.Windows;
+using RenriNex.Utils;
+using DentalConfig;
+using DentalDB;
+using DentalGUIHelper;
+
+namespace RenriNex.View;
+
+public partial class QuickResponseCompletionDialog : Window
+{
+    public QuickResponseCompletionDialog() {
+        InitializeComponent();
+
+        ToolWindowBehavior.SetIsAttached(this, true);
+        // LayoutUpdated fires on every layout pass, so indicators added to the list after
+        // construction are styled too; the walk repeats each pass, even when nothing changed.
+        statusIndicatorContainer.LayoutUpdated += (s, o) => VisualTreeConfigurator.Walk(statusIndicatorContainer);
+
+        VisualTreeConfigurator.Walk(this);
+
+        Title = Helper.AppendPrototypeWarningToTitleStringIfRequired(Title);
+
+        // Foreground resolves dynamically from the BlackBrush resource, so later resource changes
+        // apply.
+        if (Config.ApplicationSettings.AutoStyleTextBlock) {
+            SetResourceReference(ForegroundProperty, "BlackBrush");
+        }
+    }
+}
