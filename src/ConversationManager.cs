@@ -223,7 +223,7 @@ namespace RenriNex
 				conv = _threadGuid2Conversation[dsmtd.ThreadGUID];
 				direction = string.Equals(dsmtd.Sender, conv.Recipient, StringComparison.InvariantCultureIgnoreCase)
 							? ConversationEntryDirection.IncomingMessage
-							: ConversationEntryDirection.OutgoingMessage;
+							: ConversationEntryDirection.OutcomingMessage;
 				conv.AddConversationEntry(new ConversationEntry(dsmtd, direction));
 				return true;
 			}
@@ -368,9 +368,9 @@ namespace RenriNex
 				{
 					transferMetadata.Sender = dentalshareUserSentData;
 					conv = new Conversation(projectDir, projectId,
-						isOwner: false,
+						owner: false,
 						requestedService: ServiceInfo.LegacyService,
-						conversationEntries: new List<ConversationEntry> { new ConversationEntry(transferMetadata, ConversationEntryDirection.IncomingMessage) });
+						history: new List<ConversationEntry> { new ConversationEntry(transferMetadata, ConversationEntryDirection.IncomingMessage) });
 					conversationList.Add(conv);
 				}
 			}
@@ -562,7 +562,7 @@ namespace RenriNex
 				item,
 				// The string.Equals usage here is a bit odd: we're checking to see if the current workstation user "owns" the conversation
 				// and is the sender of the transfermetadata.
-				(string.Equals(conversationStart.Sender, owner ? item.Sender : item.Recipient) ? ConversationEntryDirection.OutgoingMessage : ConversationEntryDirection.IncomingMessage))
+				(string.Equals(conversationStart.Sender, owner ? item.Sender : item.Recipient) ? ConversationEntryDirection.OutcomingMessage : ConversationEntryDirection.IncomingMessage))
 			)
 			.ToList();
 

@@ -6,16 +6,11 @@ using RenriNex.ViewModels;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalDB;
-using DentalDB.DataAccess.DentalDBFacsimile;
 using DentalDB.DataAccess.Model;
-using DentalDB.Utils;
-using DentalDB.Utils.SecureTripleDesCompression;
-using DentalDB.ViewModel.Base;
 using DentalGUIHelper;
 using DentalShareConnector;
 using DentalShareServiceInterface;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Practices.ServiceLocation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -29,8 +24,6 @@ using Path = Alphaleonis.Win32.Filesystem.Path;
 
 namespace RenriNex
 {
-    public delegate void ProjectStatusUpdatedHandler(Guid projectGuid, string id);
-    public delegate void LoginFinishedHandler(Exception exc);
 
     public class DentalShareHelper : IDisposable
     {
@@ -449,7 +442,7 @@ namespace RenriNex
 
             if (res.Success)
             {
-                Conversation c = ConversationManager.Instance.AddOrCreateConversation(metadata, projectDir, projectId, false);
+                ConversationManager.Instance.AddOrCreateConversation(metadata, projectDir, projectId, false);
 
                 _logger.DebugFormat("SendConfirmationReceiptWithProcessSteps:{0} - {1}", threadId, res.Result);
 

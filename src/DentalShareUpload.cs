@@ -20,7 +20,6 @@ using DentalDB.DataAccess.Model;
 using DentalDB.DataAccess.Model.Treatment;
 
 using DentalShareConnector;
-using DentalShareConnector.Service;
 using DentalShareServiceInterface;
 
 using System.Threading;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 using welnodor;
 using DentalShareConnector;
-using DentalShareConnector.Service;
 using DentalConfig.FileFilters;
 
 using log4net;

@@ -7,7 +7,6 @@ using System.Linq;
 using Alphaleonis.Win32.Filesystem;
 
 using DentalShareConnector;
-using DentalShareConnector.Service;
 using DentalShareServiceInterface;
 
 using welnodor;

@@ -1,5 +1,4 @@
 using RenriNex.Model;
-using DentalDB.Helpers;
 using DentalShareServiceInterface.Events;
 using log4net;
 using System;

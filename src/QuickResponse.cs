@@ -1,6 +1,6 @@
+using System;
 using DentalConfig;
 using RenriNex.Model;
-using System;
 
 namespace RenriNex
 {
@@ -11,47 +11,59 @@ namespace RenriNex
     public class QuickResponse
     {
         public Conversation Conversation { get; private set; }
+
         public StatusValue StatusValue { get; private set; }
 
-        /// <summary>
-        /// Empty without a status value; falls back to the raw value keyword when no translation
-        /// exists.
-        /// </summary>
-        public string Description
-        {
-            get
+        public string Description 
+        { 
+            get 
             {
                 var sv = StatusValue;
-                if (sv == null)
+                if(sv == null)
+                {
                     return string.Empty;
-                var translated = Translate(sv.StatusKeyword, sv.ValueKeyword);
-                if (!translated.Success)
+                }
+
+                // Translation key is built from both keywords, e.g.
+                // "QuickResponse.Status.Done.Yes" for status "Done" and value "Yes".
+                var translation = Translate(sv.StatusKeyword, sv.ValueKeyword);
+                if(!translation.Success)
+                {
+                    // With no translation the raw value keyword is shown, so the description is
+                    // never null for a present status.
                     return sv.ValueKeyword;
-                return translated.Result;
+                }
+
+                return translation.Result;
             }
         }
 
+        /// <summary>
+        /// Throws if either keyword is null; a failed lookup returns an error result rather than
+        /// throwing.
+        /// </summary>
         internal static OpResult<string> Translate(string statusKeyword, string valueKeyword)
         {
-            // Both keywords are required so no key with an empty part is looked up.
-            if (statusKeyword == null || valueKeyword == null)
+            if(statusKeyword == null || valueKeyword == null)
+            {
                 throw new ArgumentNullException();
-            var result = default(string);
-            if (ConfigBase.Translation.TryTranslate(BuildKeywordForTranslation(statusKeyword, valueKeyword), out result))
-                return OpResult.FromSuccess(result);
+            }
+
+            string translation = null;
+            if(ConfigBase.Translation.TryTranslate(BuildKeywordForTranslation(statusKeyword, valueKeyword), ref translation))
+            {
+                return OpResult.FromSuccess(translation);
+            }
+
             return OpResult.FromError<string>("");
         }
-        internal static string BuildKeywordForTranslation(string statusKeyword, string valueKeyword)
-        {
-            // Example: status "Open" and value "Accepted" give
-            // "QuickResponse.Status.Open.Accepted".
-            return string.Format("QuickResponse.Status.{0}.{1}", statusKeyword, valueKeyword);
-        }
+
+        internal static string BuildKeywordForTranslation(string statusKeyword, string valueKeyword) => string.Format("QuickResponse.Status.{0}.{1}", statusKeyword, valueKeyword);
 
         public QuickResponse(Conversation conversation, StatusValue statusValue)
         {
-            this.Conversation = conversation;
-            this.StatusValue = statusValue;
+            Conversation = conversation;
+            StatusValue = statusValue;
         }
     }
 }

@@ -20,30 +20,4 @@ namespace RenriNex
         public RenriNexException(string str, Exception innerException) : base(str, innerException) { }
 	
     }
-
-    public class DBDentalShareAuthentificationException : RenriNexException
-    {
-        public DBDentalShareAuthentificationException()
-        { }
-
-        public DBDentalShareAuthentificationException(string str) : base(str) { }
-
-        public DBDentalShareAuthentificationException(string str, Exception innerException) : base(str, innerException) { }
-    }
-
-    /// <summary>
-    /// Has only a parameterless constructor, so it carries no message and signals its case by type
-    /// alone.
-    /// </summary>
-    public class DBDentalShareInvalidInstallationException : RenriNexException
-    {
-        public DBDentalShareInvalidInstallationException()
-        { }
-    }
-
-    public class DBDentalShareWindowsSecurityConfigurationException : DBDentalShareInvalidInstallationException
-    {
-        public DBDentalShareWindowsSecurityConfigurationException()
-        { }
-    }
 }

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Linq;
 using DentalConfig;
 using DentalConfig.Utils;
-using RenriNex.Interfaces;
 using GalaSoft.MvvmLight.Command;
 using System.ComponentModel;
 

@@ -280,7 +280,7 @@ namespace RenriNex.ViewModels
 
           switch (statusIndicator.OpenOnStatusClick)
           {
-            case StatusClickInfoOption.Default:
+            case StatusClickInfoOption.HTTPLink:
             case StatusClickInfoOption.File:
             case StatusClickInfoOption.ShowNotes:
               {

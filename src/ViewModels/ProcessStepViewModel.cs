@@ -48,7 +48,7 @@ namespace RenriNex.ViewModels
                 }
 
                 statusKey = string.Format("Dentalshare.Status.{0}", Id);
-                if (ConfigBase.Translation.TryTranslate(statusKey, out translated)) {
+                if (ConfigBase.Translation.TryTranslate(statusKey, ref translated)) {
                     return translated;
                 }
 

@@ -1,9 +1,8 @@
-using RenriNex.Config;
+using static RenriNex.Config;
 using RenriNex.Model;
 using RenriNex.View;
 using DentalConfig;
 using DentalConfig.FileFilters;
-using DentalConfig.Helpers;
 using DentalConfig.Utils;
 using DentalShareConnector;
 using GalaSoft.MvvmLight;

@@ -4,7 +4,6 @@ using GalaSoft.MvvmLight.Messaging;
 using RenriNex.Model;
 using DentalShareServiceInterface;
 using RenriNex.Services;
-using RenriNex.ExtensionMethods;
 using log4net;
 using System.Windows.Controls;
 using RenriNex.View;

@@ -1,4 +1,3 @@
-using RenriNex.Config;
 using RenriNex.View;
 using DentalConfig;
 using DentalShareConnector;

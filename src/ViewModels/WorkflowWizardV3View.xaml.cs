@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using RenriNex.Configuration;
 using RenriNex.Model;
 using RenriNex.Services;
 using RenriNex.View;
