@@ -28,6 +28,8 @@ public partial class StatusQuery : Window
         Title = DentalConfig.ConfigBase.Translation[Title];
         aufList = ji;
         lv.ItemsSource = aufList.GetUploadInfos();
+        // The rows are generated after the walk above; walking again on layout reaches them too.
+        lv.LayoutUpdated += (s, o) => DentalConfig.VisualTreeConfigurator.Walk(lv);
 
         if (Config.ApplicationSettings.AutoStyleTextBlock)
         {
@@ -67,6 +69,8 @@ public partial class StatusQuery : Window
     private void cbSelected_Unchecked(object sender, RoutedEventArgs e)
     {
         this.bOk.IsEnabled = false;
+        // Written here too, so AnySelected does not depend on when the binding updates the row.
+        ((FileUploadStatusInfo)((FrameworkElement)sender).DataContext).selected = false;
         // Re-enabled if any other row is still selected.
         this.bOk.IsEnabled = aufList.AnySelected;
     }

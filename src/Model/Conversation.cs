@@ -120,8 +120,8 @@ namespace RenriNex.Model
                 }
                 else
                 {
-                    //..or insert the entry at the position (index)
-                    History.Insert(History.IndexOf(positionEntry) + 1, entry);
+                    //..or insert the entry before it, at its position (index)
+                    History.Insert(History.IndexOf(positionEntry), entry);
                 }
                 // By this point the entry is already in History, so the scan in UpdateStatusInfos
                 // finds it there.

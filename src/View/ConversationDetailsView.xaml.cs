@@ -90,7 +90,7 @@ public partial class ConversationDetailsView : UserControl
                 )
             )
         {        
-            Utils.ProcessFactory.Start(uri.ToString());
+            DentalConfig.Utils.ProcessFactory.Start(uri.ToString());
         }
         else
         {

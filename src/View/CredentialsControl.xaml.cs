@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using RenriNex.ViewModels;
 using DentalConfig;
@@ -14,12 +15,36 @@ public partial class CredentialsControl : UserControl
 	{
 		InitializeComponent();
 		VisualTreeConfigurator.Walk(this);
-		// Only a LoginViewModel already set as DataContext at this point is hooked. A DataContext
-		// set later is never subscribed.
+		// A LoginViewModel already set as DataContext is hooked here; one set later (as
+		// DentalShareHelper.ShowLoginDialog does) is hooked in CredentialsControl_DataContextChanged.
 		this._model = DataContext as RenriNex.ViewModels.LoginViewModel;
 		if (_model != null)
 		{
 			_model.ShowMessage += DoShowMessage;
+		}
+		DataContextChanged += CredentialsControl_DataContextChanged;
+	}
+
+	private void CredentialsControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+	{
+		if (_model != null)
+		{
+			_model.ShowMessage -= DoShowMessage;
+		}
+		_model = DataContext as LoginViewModel;
+		if (_model != null)
+		{
+			_model.ShowMessage += DoShowMessage;
+			// A PasswordBox cannot bind: the stored password is shown once, typed ones go back.
+			passwordBox.Password = _model.Password ?? string.Empty;
+		}
+	}
+
+	private void passwordBox_PasswordChanged(object sender, RoutedEventArgs e)
+	{
+		if (_model != null)
+		{
+			_model.Password = passwordBox.Password;
 		}
 	}
 

@@ -1,5 +1,6 @@
 using System.Windows;
 using RenriNex.Utils;
+using RenriNex.ViewModels;
 using DentalConfig;
 using DentalDB;
 using DentalGUIHelper;
@@ -22,8 +23,21 @@ public partial class QuickResponseCompletionDialog : Window
 
         // Foreground resolves dynamically from the BlackBrush resource, so later resource changes
         // apply.
-        if (Config.ApplicationSettings.AutoStyleTextBlock) {
+        if (DentalDB.Config.ApplicationSettings.AutoStyleTextBlock) {
             SetResourceReference(ForegroundProperty, "BlackBrush");
+        }
+    }
+
+    /// <summary>
+    /// The file template's button: the chosen path becomes the indicator's content.
+    /// </summary>
+    private void bSelectFile_Click(object sender, RoutedEventArgs e)
+    {
+        var model = ((FrameworkElement)sender).DataContext as StatusIndicatorViewModel;
+        var dialog = new Microsoft.Win32.OpenFileDialog();
+        if (model != null && dialog.ShowDialog(this) == true)
+        {
+            model.Content = dialog.FileName;
         }
     }
 }

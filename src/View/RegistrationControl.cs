@@ -17,18 +17,8 @@ namespace RenriNex.View;
 /// <summary>
 /// Interaction logic for RegistrationControl.xaml
 /// </summary>
-public class RegistrationControl : UserControl, IComponentConnector
+public partial class RegistrationControl : UserControl, IComponentConnector
 {
-  internal TextBox tbDesiredLogin;
-  internal PasswordBox tbPassword;
-  internal PasswordBox tbPasswordConfirmation;
-  internal TextBox tbEmail;
-  internal TextBox tbEmailConfirmation;
-  internal TextBox tbName;
-  internal TextBox tbDescription;
-  internal TextBox tbHomepage;
-  private bool _contentLoaded;
-
   public RegistrationControl()
   {
     this.InitializeComponent();
@@ -63,50 +53,16 @@ public class RegistrationControl : UserControl, IComponentConnector
     ExoMessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Hand);
   }
 
-  [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-  [DebuggerNonUserCode]
-  public void InitializeComponent()
+  // A PasswordBox cannot bind, so each change is handed to the view model here.
+  private void tbPassword_PasswordChanged(object sender, RoutedEventArgs e)
   {
-    if (this._contentLoaded)
-      return;
-    this._contentLoaded = true;
-    Application.LoadComponent((object) this, new Uri("/RenriNex;component/view/registrationcontrol.xaml", UriKind.Relative));
+    if (this.DataContext is RegistrationViewModel model)
+      model.Password = this.tbPassword.Password;
   }
 
-  [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-  [DebuggerNonUserCode]
-  [EditorBrowsable(EditorBrowsableState.Never)]
-  void IComponentConnector.Connect(int connectionId, object target)
+  private void tbPasswordConfirmation_PasswordChanged(object sender, RoutedEventArgs e)
   {
-    switch (connectionId)
-    {
-      case 1:
-        this.tbDesiredLogin = (TextBox) target;
-        break;
-      case 2:
-        this.tbPassword = (PasswordBox) target;
-        break;
-      case 3:
-        this.tbPasswordConfirmation = (PasswordBox) target;
-        break;
-      case 4:
-        this.tbEmail = (TextBox) target;
-        break;
-      case 5:
-        this.tbEmailConfirmation = (TextBox) target;
-        break;
-      case 6:
-        this.tbName = (TextBox) target;
-        break;
-      case 7:
-        this.tbDescription = (TextBox) target;
-        break;
-      case 8:
-        this.tbHomepage = (TextBox) target;
-        break;
-      default:
-        this._contentLoaded = true;
-        break;
-    }
+    if (this.DataContext is RegistrationViewModel model)
+      model.PasswordConfirmation = this.tbPasswordConfirmation.Password;
   }
 }

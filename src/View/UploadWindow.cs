@@ -17,7 +17,6 @@ using DentalConfig;
 using DentalConfig.FileFilters;
 using DentalGUIHelper;
 using DentalShareConnector;
-using DentalShareConnector.Infrastructure;
 using DentalShareServiceInterface;
 
 #nullable disable
@@ -27,7 +26,7 @@ namespace RenriNex.View;
 /// <summary>
 /// Interaction logic for UploadWindow.xaml
 /// </summary>
-public class UploadWindow : Window, IUploadInfoController, INotifyPropertyChanged, IComponentConnector
+public partial class UploadWindow : Window, IUploadInfoController, INotifyPropertyChanged, IComponentConnector
 {
   private static Dictionary<int, string> _signupErrorCodeToMessage = new Dictionary<int, string>()
   {
@@ -86,11 +85,6 @@ public class UploadWindow : Window, IUploadInfoController, INotifyPropertyChange
   private MainLoginViewModel _mainLoginViewModel;
   private FileSelectionControl _fileSelectionControl;
   private volatile bool _isClosing;
-  internal Grid RootContainer;
-  internal Image DentalShareLogo;
-  internal ContentControl loginControl;
-  internal ContentControl ccContentContainer;
-  private bool _contentLoaded;
 
   private UploadWindow()
   {
@@ -306,41 +300,6 @@ public class UploadWindow : Window, IUploadInfoController, INotifyPropertyChange
 
   public void ShowRegistrationForm()
   {
-  }
-
-  [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-  [DebuggerNonUserCode]
-  public void InitializeComponent()
-  {
-    if (this._contentLoaded)
-      return;
-    this._contentLoaded = true;
-    Application.LoadComponent((object) this, new Uri("/RenriNex;component/view/uploadwindow.xaml", UriKind.Relative));
-  }
-
-  [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-  [DebuggerNonUserCode]
-  [EditorBrowsable(EditorBrowsableState.Never)]
-  void IComponentConnector.Connect(int connectionId, object target)
-  {
-    switch (connectionId)
-    {
-      case 1:
-        this.RootContainer = (Grid) target;
-        break;
-      case 2:
-        this.DentalShareLogo = (Image) target;
-        break;
-      case 3:
-        this.loginControl = (ContentControl) target;
-        break;
-      case 4:
-        this.ccContentContainer = (ContentControl) target;
-        break;
-      default:
-        this._contentLoaded = true;
-        break;
-    }
   }
 
   public static UploadInfo ShowFileFilterSelectionDialog(

@@ -2,7 +2,7 @@ using RenriNex.View;
 using DentalConfig;
 using DentalShareConnector;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows.Input;

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using RenriNex.Model;
 using RenriNex.Utils;
 using DentalConfig.FileFilters;
-using DentalGUIHelper;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -161,7 +160,7 @@ namespace RenriNex.ViewModels
             catch (Exception ex)
             {
                 _logger.Error("An error occurred while sending a reply", ex);
-                ExoNotification.Show(ex.Message, true);
+                DentalGUIHelper.ExoNotification.Show(ex.Message, true);
                 return false;
             }
 
