@@ -5,7 +5,9 @@
 //                                           Description, ImgURL) with Service children (TechnicalName,
 //                                           Description); seeded from accounts.sample.xml beside this
 //                                           assembly when missing
-//   properties/DOMAIN/USER/NAME             one file per user property (e.g. WorkParamsDB)
+//   properties/DOMAIN/USER/NAME             one file per user property (e.g. WorkParamsDB); each file
+//                                           of properties.sample beside this assembly is seeded when
+//                                           missing
 //   inbox/DOMAIN/USER/PROJECT/FILE          the delivered uploads
 //   jobs.xml                                the upload jobs taken
 using System;
@@ -41,15 +43,29 @@ namespace DentalShareConnector
                 _dir = Path.Combine(Path.GetTempPath(), "RenriNexService");
             }
             Directory.CreateDirectory(_dir);
+            string home = Path.GetDirectoryName(typeof(DentalShareConn).Assembly.Location);
             lock (_lock)
             {
                 if (!File.Exists(AccountsFile))
                 {
-                    string sample = Path.Combine(Path.GetDirectoryName(typeof(DentalShareConn).Assembly.Location), "accounts.sample.xml");
+                    string sample = Path.Combine(home, "accounts.sample.xml");
                     if (File.Exists(sample))
                         File.Copy(sample, AccountsFile);
                     else
                         new XDocument(new XElement("Accounts")).Save(AccountsFile);
+                }
+                string samples = Path.Combine(home, "properties.sample");
+                if (Directory.Exists(samples))
+                {
+                    foreach (string file in Directory.GetFiles(samples, "*", SearchOption.AllDirectories))
+                    {
+                        string target = Path.Combine(_dir, "properties", Path.GetRelativePath(samples, file));
+                        if (!File.Exists(target))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            File.Copy(file, target);
+                        }
+                    }
                 }
             }
         }
