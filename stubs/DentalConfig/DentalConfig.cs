@@ -19,9 +19,10 @@ namespace DentalConfig
     {
         public static TranslationTable Translation { get; } = new TranslationTable();
 
-        public static ColorTable ColorParams { get; } = new ColorTable();
+        // Made on each use, so that reading the translations loads no WPF type.
+        public static ColorTable ColorParams => new ColorTable();
 
-        public static IconTable Icon { get; } = new IconTable();
+        public static IconTable Icon => new IconTable();
 
         /// <summary>
         /// The settings read through ConfigBase itself. RenriNex.Config keeps its own object, so a
@@ -89,12 +90,10 @@ namespace DentalConfig
     }
 
     /// <summary>
-    /// Colours by key: an application resource (Color or SolidColorBrush) first, then Colors,
-    /// which the host may fill.
+    /// Colours by key: an application resource (Color or SolidColorBrush).
     /// </summary>
     public class ColorTable
     {
-        public IDictionary<string, Color> Colors { get; } = new Dictionary<string, Color>(StringComparer.OrdinalIgnoreCase);
 
         public bool TryGetColorFromXamlOrConfig(string key, ref Color color)
         {
@@ -107,11 +106,6 @@ namespace DentalConfig
             if (resource is SolidColorBrush brush)
             {
                 color = brush.Color;
-                return true;
-            }
-            if (key != null && Colors.TryGetValue(key, out Color configured))
-            {
-                color = configured;
                 return true;
             }
             return false;
