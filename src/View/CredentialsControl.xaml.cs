@@ -21,6 +21,7 @@ public partial class CredentialsControl : UserControl
 		if (_model != null)
 		{
 			_model.ShowMessage += DoShowMessage;
+			_model.PropertyChanged += Model_PropertyChanged;
 		}
 		DataContextChanged += CredentialsControl_DataContextChanged;
 	}
@@ -30,12 +31,23 @@ public partial class CredentialsControl : UserControl
 		if (_model != null)
 		{
 			_model.ShowMessage -= DoShowMessage;
+			_model.PropertyChanged -= Model_PropertyChanged;
 		}
 		_model = DataContext as LoginViewModel;
 		if (_model != null)
 		{
 			_model.ShowMessage += DoShowMessage;
-			// A PasswordBox cannot bind: the stored password is shown once, typed ones go back.
+			_model.PropertyChanged += Model_PropertyChanged;
+			// A PasswordBox cannot bind: the model's password is shown (again when it changes, as
+			// on sign-out), typed ones go back.
+			passwordBox.Password = _model.Password ?? string.Empty;
+		}
+	}
+
+	private void Model_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+	{
+		if (e.PropertyName == "Password" && passwordBox.Password != (_model.Password ?? string.Empty))
+		{
 			passwordBox.Password = _model.Password ?? string.Empty;
 		}
 	}

@@ -536,6 +536,8 @@ namespace RenriNex.View
 		public void RaiseAdditionalDataChanged()
 		{
 			OnPropertyChanged("IsAdditionalDataPresent");
+			OnPropertyChanged("IsSenderNamePresent");
+			OnPropertyChanged("IsAdditionalDataEditMode");
 			((RelayCommand)ShowDigitalOrderSlipPreviewCommand).RaiseCanExecuteChanged();
 		}
 

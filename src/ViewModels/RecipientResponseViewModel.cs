@@ -243,6 +243,14 @@ namespace RenriNex.ViewModels
         
         protected async override void SubmitMessage()
         {
+            // Without a verified sign-in nothing could be sent: the whole submit is postponed
+            // until the login dialog reports success, as the quick responses do.
+            if (!DentalShareHelper.Instance.IsLoginDataPresent || !await DentalShareHelper.Instance.VerifyCredentials())
+            {
+                DentalShareHelper.Instance.ShowLoginDialog(SubmitMessage, ConfigBase.Translation["Dentalshare.LoginRequired.Reply"], false);
+                return;
+            }
+
             List<StatusViewModel> StatiToSet = new List<StatusViewModel>();
             if (this.SendStatusUpdate)
             {

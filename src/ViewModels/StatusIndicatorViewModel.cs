@@ -35,8 +35,8 @@ namespace RenriNex.ViewModels
         internal IFileNameValidator FilenameValidator { get; set; }
 
         /// <summary>
-        /// Complete when content is given; a file must not share its name with another entry's
-        /// different file, which the validator answers with true.
+        /// Blank content is valid unless the value makes it mandatory; a file must not share its
+        /// name with another entry's different file, which the validator answers with true.
         /// </summary>
         public bool IsValid
         {
@@ -44,7 +44,7 @@ namespace RenriNex.ViewModels
             {
                 if (string.IsNullOrWhiteSpace(Content))
                 {
-                    return false;
+                    return !StatusIndicator.StatusClickInfoOptionMandatory;
                 }
                 return OpenOnStatusClick != StatusClickInfoOption.File || FilenameValidator == null || !FilenameValidator.IsFilenameValid(this, Content);
             }

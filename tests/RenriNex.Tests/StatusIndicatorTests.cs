@@ -45,21 +45,26 @@ public class StatusIndicatorTests : TempDirTest
     }
 
     [Theory]
-    [InlineData("/a/x.stl", "/a/y.stl", "http://lab", true)]
-    [InlineData("/a/x.stl", "/a/x.stl", "http://lab", true)]
-    [InlineData("/a/x.stl", "/b/X.STL", "http://lab", false)]
-    [InlineData("/a/x.stl", "/a/y.stl", " ", false)]
-    public void OkIsEnabledExactlyWhenEveryEntryIsValid(string file1, string file2, string link, bool ok)
+    [InlineData("/a/x.stl", "/a/y.stl", "http://lab", "no margin", true)]
+    [InlineData("/a/x.stl", "/a/x.stl", " ", "no margin", true)]
+    [InlineData("/a/x.stl", "/b/X.STL", "http://lab", "no margin", false)]
+    [InlineData("", "", "", " ", false)]
+    public void OkIsEnabledExactlyWhenEveryEntryIsValid(string file1, string file2, string link, string notes, bool ok)
     {
-        var vm = new StatusIndicatorCompletionViewModel(Indicators("",
-            "StatusKeyword=\"Production\" ValueKeyword=\"Done\" OpenOnStatusClick=\"File\">",
-            "StatusKeyword=\"Production\" ValueKeyword=\"Done\" OpenOnStatusClick=\"File\">",
-            "StatusKeyword=\"Order\" ValueKeyword=\"Accepted\" OpenOnStatusClick=\"HTTPLink\">").StatusUpdate);
+        var stati = Stati.GetStatiForAction("Model");
+        StatusIndicator Indicator(int status, string value)
+        {
+            var sv = stati[status].FindById(value);
+            return new StatusIndicator(sv, null, sv.ColorKeyword, sv.OnStatusClickInfoOption);
+        }
+        var vm = new StatusIndicatorCompletionViewModel(new List<StatusIndicator>
+            { Indicator(1, "Done"), Indicator(1, "Done"), Indicator(1, "InProgress"), Indicator(0, "Rejected") });
         Assert.False(vm.OkCommand.CanExecute(null));
 
         vm.Items[0].Content = file1;
         vm.Items[1].Content = file2;
         vm.Items[2].Content = link;
+        vm.Items[3].Content = notes;
 
         Assert.Equal(ok, vm.OkCommand.CanExecute(null));
     }
