@@ -75,9 +75,14 @@ namespace DentalConfig
             return false;
         }
 
+        /// <summary>Formats the translation; an untranslated key is followed by the arguments.</summary>
         public string StringFormat(string key, params object[] args)
         {
-            string text = this[key];
+            string text = null;
+            if (!TryTranslate(key, ref text))
+            {
+                return args == null || args.Length == 0 ? key : key + ": " + string.Join(", ", args);
+            }
             try
             {
                 return string.Format(text, args);
@@ -227,10 +232,16 @@ namespace DentalConfig
 namespace DentalGUIHelper
 {
     /// <summary>
-    /// The host's busy indicator; here a plain control.
+    /// The host's busy indicator; here an indeterminate progress bar.
     /// </summary>
-    public class BizzySpinner : Control
+    public class BizzySpinner : ProgressBar
     {
+        public BizzySpinner()
+        {
+            IsIndeterminate = true;
+            MinWidth = 100;
+            MinHeight = 10;
+        }
     }
 }
 

@@ -158,8 +158,8 @@ namespace DentalConfig.FileFilters
 
         /// <summary>
         /// Each access collects the current files of the selected groups again (one step per
-        /// group, StepId the group's keyword), each file once. CancelSelectedFilesRetrieval ends
-        /// it with an OperationCanceledException.
+        /// group, StepId the group's keyword), each file once. CancelSelectedFilesRetrieval stops
+        /// it, and the files collected so far are returned.
         /// </summary>
         public Task<List<string>> SelectedFilesAsync => RetrieveSelectedFilesAsync();
 
@@ -223,9 +223,10 @@ namespace DentalConfig.FileFilters
             CurrentStep = 0;
             foreach (FilterGroupSelection group in selected)
             {
+                if (cts.IsCancellationRequested)
+                    break;
                 StepId = group.Keyword;
-                List<string> files = await Task.Run(() => group.Group.GetFiles(_baseDir, _projectId).ToList(), cts.Token);
-                cts.Token.ThrowIfCancellationRequested();
+                List<string> files = await Task.Run(() => group.Group.GetFiles(_baseDir, _projectId).ToList());
                 result.AddRange(files.Where(f => !result.Contains(f, StringComparer.OrdinalIgnoreCase)));
                 CurrentStep++;
             }

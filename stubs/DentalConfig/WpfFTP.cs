@@ -1,6 +1,13 @@
 // Stand-in for the host program's credential store (WpfFTP.CredentialProvider): it keeps the saved
-// credentials of each storage name in memory for the life of the process. No WPF type.
-using System.Collections.Generic;
+// credentials of each storage name in one file of the current user, WpfFTP\credentials.xml under
+// local application data, the password protected for the current user with ProtectedData
+// (Windows' data protection). No WPF type.
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
 
 namespace WpfFTP
 {
@@ -11,14 +18,9 @@ namespace WpfFTP
     /// </summary>
     public class CredentialProvider
     {
-        private class Saved
-        {
-            public string Username;
-            public string Password;
-            public bool Remember;
-        }
-
-        private static readonly Dictionary<string, Saved> _store = new Dictionary<string, Saved>();
+        private static readonly object _lock = new object();
+        private static readonly string _file = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WpfFTP", "credentials.xml");
         private readonly string _storageName;
 
         private CredentialProvider(string storageName)
@@ -43,43 +45,66 @@ namespace WpfFTP
         /// <summary>Loads the saved values; with nothing saved they become empty.</summary>
         public void RetrieveCredentials(bool useFtpCredentials)
         {
-            lock (_store)
+            lock (_lock)
             {
-                _store.TryGetValue(Key(useFtpCredentials), out Saved saved);
-                Username = saved?.Username;
-                Password = saved?.Password;
-                RememberCredentials = saved != null && saved.Remember;
+                XElement saved = Find(Load(), useFtpCredentials);
+                string password = (string)saved?.Attribute("Password");
+                Username = (string)saved?.Attribute("Username");
+                Password = password == null ? null : Encoding.UTF8.GetString(
+                    ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser));
+                RememberCredentials = (bool?)saved?.Attribute("Remember") ?? false;
             }
         }
 
         public void SaveCredentials(bool useFtpCredentials)
         {
-            lock (_store)
-            {
-                _store[Key(useFtpCredentials)] = new Saved { Username = Username, Password = Password, Remember = RememberCredentials };
-            }
+            string password = Password == null ? null : Convert.ToBase64String(
+                ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser));
+            Store(useFtpCredentials, Username, password, RememberCredentials);
         }
 
         /// <summary>Saves the user name alone, with no password.</summary>
         public void SaveUsername(bool useFtpCredentials)
         {
-            lock (_store)
-            {
-                _store[Key(useFtpCredentials)] = new Saved { Username = Username };
-            }
+            Store(useFtpCredentials, Username, null, false);
         }
 
         /// <summary>Clears the saved values (all but the user name if keepUsername); the working values stay.</summary>
         public void ClearCredentials(bool useFtpCredentials, bool keepUsername)
         {
-            lock (_store)
+            lock (_lock)
             {
-                string key = Key(useFtpCredentials);
-                if (keepUsername && _store.TryGetValue(key, out Saved saved))
-                    _store[key] = new Saved { Username = saved.Username };
-                else
-                    _store.Remove(key);
+                string username = keepUsername ? (string)Find(Load(), useFtpCredentials)?.Attribute("Username") : null;
+                Store(useFtpCredentials, username, null, false);
             }
+        }
+
+        private void Store(bool useFtpCredentials, string username, string protectedPassword, bool remember)
+        {
+            lock (_lock)
+            {
+                XDocument doc = Load();
+                Find(doc, useFtpCredentials)?.Remove();
+                if (username != null || protectedPassword != null)
+                {
+                    doc.Root.Add(new XElement("Credentials", new XAttribute("Key", Key(useFtpCredentials)),
+                        username == null ? null : new XAttribute("Username", username),
+                        protectedPassword == null ? null : new XAttribute("Password", protectedPassword),
+                        new XAttribute("Remember", remember)));
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(_file));
+                doc.Save(_file);
+            }
+        }
+
+        private static XDocument Load()
+        {
+            return File.Exists(_file) ? XDocument.Load(_file) : new XDocument(new XElement("CredentialStore"));
+        }
+
+        private XElement Find(XDocument doc, bool useFtpCredentials)
+        {
+            return doc.Root.Elements("Credentials").FirstOrDefault(e => (string)e.Attribute("Key") == Key(useFtpCredentials));
         }
     }
 }
