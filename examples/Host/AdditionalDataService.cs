@@ -1,7 +1,7 @@
 // Stand-in for the host program's IAdditionalDataService (the data of the digital order slip): it
 // keeps in memory the addresses it is given, the sender's (LocalAddress of the signed-in user) and
-// the recipients' (DentalShareAddress), writes the order slip as a text file of the values and
-// shows the same text.
+// the recipients' (DentalShareAddress), writes the order slip as a text file of the values, named
+// with its time so that a repeat send carries the new slip too, and shows the same text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,7 +58,7 @@ namespace Host
 
         public async Task<FileInfo> CreateFile(List<(AdditionalDataIdentifier, string)> identifiers)
         {
-            var file = new FileInfo(Path.Combine(Path.GetTempPath(), "RenriNexOrderSlip", Guid.NewGuid().ToString("N"), "OrderSlip.txt"));
+            var file = new FileInfo(Path.Combine(Path.GetTempPath(), "RenriNexOrderSlip", Guid.NewGuid().ToString("N"), $"OrderSlip-{DateTime.Now:yyyyMMdd-HHmmss}.txt"));
             file.Directory.Create();
             await File.WriteAllTextAsync(file.FullName, Slip(identifiers));
             return file;
