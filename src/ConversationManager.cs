@@ -115,6 +115,8 @@ namespace RenriNex
 			}
 
 			SwapElements(_conversationView, _replaceTarget);
+			_conversationView = null;
+			this.CurrentConversation = null;
 		}
 
 
@@ -416,6 +418,14 @@ namespace RenriNex
 				{
 					conversation.Cleanup();
 					_threadGuid2Conversation.Remove(conversation.Model.ThreadGuid);
+					lock (_conv2WatcherMapping)
+					{
+						if (_conv2WatcherMapping.TryGetValue(conversation.Model, out var watcher))
+						{
+							_conv2WatcherMapping.Remove(conversation.Model);
+							watcher.Dispose();
+						}
+					}
 				}
 			}
 			else
@@ -554,9 +564,7 @@ namespace RenriNex
 			//
 			// Otherwise, since the user is the sender, that means that they're not the owner.
 			bool owner = null == dentalshareUser || 
-				dentalshareUser.Equals(conversationStart.Recipient, StringComparison.InvariantCultureIgnoreCase) ||
-				!(dentalshareUser.Equals(conversationStart.Sender, StringComparison.InvariantCultureIgnoreCase) ||
-				dentalshareUser.Equals(conversationStart.Recipient, StringComparison.InvariantCultureIgnoreCase));
+				dentalshareUser.Equals(conversationStart.Recipient, StringComparison.InvariantCultureIgnoreCase);
 
 			var entries = items.Select(item => new ConversationEntry(
 				item,
@@ -630,6 +638,8 @@ namespace RenriNex
 					SwapElements(_conversationView, _replaceTarget);
 					_conversationView = null;
 				}
+				// A details window of the previous conversation is closed before the next opens.
+				_messageWindowNew?.Close();
 			}
 
 			ConversationDetailsView detailsView = new ConversationDetailsView();
@@ -656,7 +666,7 @@ namespace RenriNex
 				_messageWindowNew.Content = detailsView;
 				_messageWindowNew.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 				_messageWindowNew.SizeToContent = SizeToContent.WidthAndHeight;
-				_messageWindowNew.Closed += (object o, EventArgs args) => { this._messageWindowNew = null; };
+				_messageWindowNew.Closed += (object o, EventArgs args) => { this._messageWindowNew = null; this.CurrentConversation = null; };
 				DentalGUIHelper.ToolWindowBehavior.SetIsAttached(_messageWindowNew, true);
 				if (DentalDB.Config.ApplicationSettings.AutoStyleTextBlock)
 				{

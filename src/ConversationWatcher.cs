@@ -27,8 +27,8 @@ namespace RenriNex
         private string _lastStatusKeyword;
         private string _lastStatusValueKeyword;
         private DateTime _lastStatusValueUpdate = DateTime.MinValue;
-        private List<Status> _statiForAction;
-        private List<StatusValue> _valuesWithAutosetFilterToObserve;
+        private List<Status> _statiForAction = new List<Status>();
+        private List<StatusValue> _valuesWithAutosetFilterToObserve = new List<StatusValue>();
 
         private static StatusConfiguration _statusConfiguration;
 
@@ -65,7 +65,7 @@ namespace RenriNex
             try
             {
                 // If this fails, the constructor returns before the observed values and the
-                // watcher are set up.
+                // watcher are set up, and the empty lists observe nothing.
                 _statiForAction = _statusConfiguration.GetStatiForAction(_conversation.RequestedService.Keyword);
             }
             catch (Exception ex)
@@ -111,10 +111,13 @@ namespace RenriNex
         public void Start()
         {
             _isStopped = false;
-            // Clearing the flag makes ConfigureValues2Observe read the conversation's stored last
-            // update instead of the locally proposed one.
-            _forceFilter = false;
-            ConfigureValues2Observe();
+            lock (_lock)
+            {
+                // Clearing the flag makes ConfigureValues2Observe read the conversation's stored
+                // last update instead of the locally proposed one.
+                _forceFilter = false;
+                ConfigureValues2Observe();
+            }
             // A null file name checks only existing files, so matches that arrived while stopped
             // are still found.
             CheckForUpdates(null);
@@ -173,6 +176,7 @@ namespace RenriNex
 
         private void CheckForUpdates(string fileName)
         {
+            StatusValue statusValueWithFilterSetToUse = null;
             // Serializes overlapping Created events and Start, which all rebuild the observed
             // list.
             lock (_lock)
@@ -182,7 +186,6 @@ namespace RenriNex
                 if (fileName != null && ".transfermetadata".Equals(Alphaleonis.Win32.Filesystem.Path.GetExtension(fileName), StringComparison.InvariantCultureIgnoreCase))
                     return; //skip events for transfermetadata
 
-                StatusValue statusValueWithFilterSetToUse = null;
                 // No break: when several values match, the last one in configuration order wins.
                 foreach (var valuesToCheck in _valuesWithAutosetFilterToObserve)
                 {
@@ -206,11 +209,13 @@ namespace RenriNex
                     _lastStatusValueKeyword = statusValueWithFilterSetToUse.ValueKeyword;
                     _lastStatusValueUpdate = DateTime.UtcNow;
                     ConfigureValues2Observe();
-                   
-                    // Raised while still holding the lock, so further checks wait until the
-                    // handlers return.
-                    OnConversationStatusCanBeChanged(statusValueWithFilterSetToUse);
                 }
+            }
+            // Raised after the lock is released: the handlers run on the UI thread, which may be
+            // waiting for the lock in Start.
+            if (statusValueWithFilterSetToUse != null)
+            {
+                OnConversationStatusCanBeChanged(statusValueWithFilterSetToUse);
             }
         }
 

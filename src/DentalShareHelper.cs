@@ -450,7 +450,7 @@ namespace RenriNex
                 // returns.
                 this.EnqueueTransfermetaDataForUploadAsync(recipient, projectId, res.Result); // recipient==sender
             }
-            return true;
+            return res.Success;
         }
 
         public List<WorkParamsDescriptor> GetWorkParamList()
@@ -485,15 +485,15 @@ namespace RenriNex
             // the username when the application setting asks for it.
             if (remember)
             {
-                CredentialProvider.SaveCredentials(_settings.UseFTPCredentialsForDentalShare);
+                CredentialProvider.SaveCredentials(_settings?.UseFTPCredentialsForDentalShare == true);
             }
             else
             {
                 bool keepUsername = ConfigBase.ApplicationSettings.DentalShareKeepUsernameOnSignout;
                 if (keepUsername)
-                    CredentialProvider.SaveUsername(_settings.UseFTPCredentialsForDentalShare);
+                    CredentialProvider.SaveUsername(_settings?.UseFTPCredentialsForDentalShare == true);
 
-                CredentialProvider.ClearCredentials(_settings.UseFTPCredentialsForDentalShare, keepUsername);
+                CredentialProvider.ClearCredentials(_settings?.UseFTPCredentialsForDentalShare == true, keepUsername);
             }
 
             // A call made while a login is running only updates the stored credentials and starts
@@ -578,8 +578,8 @@ namespace RenriNex
             // Stored credentials are cleared and then read back, so a username kept by
             // DentalShareKeepUsernameOnSignout shows up again in the provider. LoggedOut is raised
             // only if a login was active.
-            _credentialProvider.ClearCredentials(_settings.UseFTPCredentialsForDentalShare, keepUsername);
-            _credentialProvider.RetrieveCredentials(_settings.UseFTPCredentialsForDentalShare);
+            _credentialProvider.ClearCredentials(_settings?.UseFTPCredentialsForDentalShare == true, keepUsername);
+            _credentialProvider.RetrieveCredentials(_settings?.UseFTPCredentialsForDentalShare == true);
 
             if (wasLoggedIn)
             {
@@ -842,6 +842,10 @@ namespace RenriNex
             catch (Exception exc)
             {
                 throw new InvalidOperationException("GetUserProperty", exc);
+            }
+            if (userproperty == null)
+            {
+                throw new InvalidDataException(ConfigBase.Translation["dentalshare.WorkParamsDataDownloadError"]);
             }
             try
             {

@@ -127,9 +127,10 @@ namespace RenriNex
             catch
             {
                 var query = $"SELECT ExecutablePath, ProcessID FROM Win32_Process";
-                var searcher = new ManagementObjectSearcher(query);
+                using var searcher = new ManagementObjectSearcher(query);
+                using var processes = searcher.Get();
 
-                foreach (var item in searcher.Get())
+                foreach (var item in processes)
                 {
                     // Navigate the management object collection
                     var id = item["ProcessID"];
@@ -232,6 +233,9 @@ namespace RenriNex
                 var alreadyQueued = fileInfo.GetQueued();
                 _logger.DebugFormat("QueueTreatmentForUpload-RemoveAsQueued:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};filesChoosenByUserAfterUploadedDetected={4}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, string.Join(";", alreadyQueued));
                 files2Upload = files2Upload.Except(alreadyQueued).ToList();
+                // Every file is still being uploaded, so nothing new is queued.
+                if (!files2Upload.Any())
+                    return true;
 
 
                 foreach (var f in files2Upload)

@@ -245,11 +245,16 @@ namespace RenriNex
 
         /// <summary>
         /// InProgress raises no event. The thread stays watched and is queried again on the next
-        /// finished queue change.
+        /// finished queue change. Completed and Failed are final: the thread is no longer watched,
+        /// so later queue changes of its entries raise nothing again.
         /// </summary>
         private void QueryJobStatusAndNotify(TransferMetadataJobInfo jobInfo)
         {
             UploadStatusInfo status = QueryJobStatus(jobInfo);
+            if (status.Status == UploadStatus.Completed || status.Status == UploadStatus.Failed)
+            {
+                _threadGuid2JobInfo.Remove(jobInfo.ThreadId);
+            }
             switch (status.Status)
             {
                 case UploadStatus.Completed:

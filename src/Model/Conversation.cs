@@ -216,7 +216,7 @@ namespace RenriNex.Model
                     if (stepsNotEmpty)
                     {
                         // The notification fires only when steps were actually added.
-                        RaisePropertyChanged("PropertyStepsContent");
+                        RaisePropertyChanged("ProcessSteps");
                     }
                 }
             }
@@ -388,10 +388,8 @@ namespace RenriNex.Model
         /// <returns></returns>
         internal bool GetLastUpdate(ref StatusIndicator statusIndicator, ref DateTime updateTimeUtc)
         {
-            // Stati is never null, since it falls back to an empty list. So this picks the last
-            // History entry, and if that entry has no indicators the result is false even when
-            // earlier entries have some.
-            var lastChange = History.LastOrDefault(he => he.Stati != null);
+            // Like the overload above, this skips trailing entries without indicators.
+            var lastChange = History.LastOrDefault(he => he.Stati != null && he.Stati.Any());
 
             if (lastChange == null)
             {

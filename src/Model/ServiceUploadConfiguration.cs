@@ -137,7 +137,7 @@ namespace RenriNex.Model
                 return true;
             }
 
-            return this.FilterKeyword.Equals(other.FilterKeyword);
+            return string.Equals(this.FilterKeyword, other.FilterKeyword);
         }
 
         public override int GetHashCode()

@@ -82,7 +82,7 @@ public partial class ConversationDetailsView : UserControl
     {
 
         Uri? uri = ((Hyperlink)sender).NavigateUri;
-        if (    uri.IsAbsoluteUri && 
+        if (    uri != null && uri.IsAbsoluteUri && 
                 (   Uri.UriSchemeHttps.Equals( uri.Scheme , StringComparison.OrdinalIgnoreCase ) ||
                     (   Config.ApplicationSettings.DentalShareAllowOpeningNonHttpsLinks && 
                         Uri.UriSchemeHttp.Equals(uri.Scheme, StringComparison.OrdinalIgnoreCase) 

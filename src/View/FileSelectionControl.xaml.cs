@@ -451,9 +451,9 @@ namespace RenriNex.View
 								displayFieldMismatchWarning = true;
 							}
 						}
-
-						warningContainer.Visibility = displayFieldMismatchWarning ? Visibility.Visible : Visibility.Hidden;
 					}
+
+					warningContainer.Visibility = displayFieldMismatchWarning ? Visibility.Visible : Visibility.Hidden;
 				}
 			}
 
@@ -475,6 +475,8 @@ namespace RenriNex.View
 			if (_additionalDataService == null || _additionalDataService.IsEnabled == false)
 				return;
 
+			// A recipient chosen while the service is asked replaces this call's entries.
+			var recipient = Recipient;
 			if (Recipient != null)
 			{
 				bool hasContainerForRecipient = NeededAdditionalDataContainers.Any(nai =>
@@ -488,6 +490,8 @@ namespace RenriNex.View
 			}
 
 			var needsData = await _additionalDataService.NeedsAdditionalData(NeededAdditionalDataContainers.Where(nai => nai.NeedsDataInput && !nai.IsInEditMode).Select(nai => nai.DataContainer.Id).ToList());
+			if (recipient != Recipient)
+				return;
 			
 			if (needsData != null)
 			{
@@ -514,6 +518,8 @@ namespace RenriNex.View
 						{
 							vmNew.UpdateDataContainer(data);
 						}
+						if (recipient != Recipient)
+							return;
 						NeededAdditionalDataContainers.Add(vmNew);
 					}
 				}
@@ -549,6 +555,10 @@ namespace RenriNex.View
 		{
 			if (user==null)
 			{
+				// A request still running for the previous recipient is dropped.
+				_current = null;
+				StopLastFilterInfoGeneration();
+				RetrievingData = false;
 				FilterGroupInfo = null;
 				return;
 			}
@@ -660,6 +670,9 @@ namespace RenriNex.View
 						catch (Exception ex)
 						{
 							_logger.Error("Error generating FilterInfoModel", ex);
+							// The previous recipient's filters must not stay offered.
+							FilterGroupInfo = null;
+							ExoNotification.Show(ConfigBase.Translation.StringFormat("Dentalshare.ServiceUploadConfigurationRetrievalFailed", ex.GetExceptionMessageIncludingInnerExceptions()), true);
 						}
 						finally
 						{

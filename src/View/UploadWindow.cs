@@ -90,7 +90,10 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
   {
     this.InitializeComponent();
     this.DataContext = (object) this;
+    this._domain2Use = DentalShareHelper.Instance.Domain;
     DentalShareHelper.Instance.LoginFinished += new LoginFinishedHandler(this.test_LoginFinished);
+    // However the window closes, the long-lived helper must not keep it.
+    this.Closed += (s, e) => DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.test_LoginFinished);
     this.MainLoginViewModel = new MainLoginViewModel();
     this.Title = ConfigBase.Translation[this.Title];
     VisualTreeConfigurator.Walk((DependencyObject) this);
@@ -292,8 +295,13 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     if (string.IsNullOrEmpty(extendedSerial))
       return;
     SignupInformation info = new SignupInformation(this._domain2Use, regInfo.Username, regInfo.Password, regInfo.Name, extendedSerial, regInfo.Homepage, (string) null, regInfo.Email, regInfo.Description);
-    if (DentalShareHelper.Instance.DentalShareConnector.SignupNewUser(info) != 0)
+    int code = DentalShareHelper.Instance.DentalShareConnector.SignupNewUser(info);
+    if (code != 0)
+    {
+      string message;
+      ExoMessageBox.Show(ConfigBase.Translation.StringFormat(_signupErrorCodeToMessage.TryGetValue(code, out message) ? message : "Dentalshare.UnknownCode", this._domain2Use, code), string.Empty, MessageBoxButton.OK, MessageBoxImage.Hand);
       return;
+    }
     ExoMessageBox.Show(ConfigBase.Translation["DentalShare.Registration.RegistrationSucceeded"], string.Empty, MessageBoxButton.OK, MessageBoxImage.Asterisk);
     this.CloseMe(false);
   }

@@ -164,14 +164,16 @@ namespace RenriNex.ViewModels
       UpdateProcessSteps();
 
       // Observe when the steps change and adapt the display
-      Model.History.CollectionChanged += delegate
-      {
-        // Order matters here. Existing steps are updated first, then steps are added if none exist
-        // yet, then the quick responses are rebuilt from the new history.
-        UpdateProcessSteps();
-        ExtractProcessStepsIfRequired();
-        UpdateQuickResponseList();
-      };
+      Model.History.CollectionChanged += OnHistoryChanged;
+    }
+
+    private void OnHistoryChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+      // Order matters here. Steps are added first if none exist yet, so that all of them are
+      // updated from the new history, then the quick responses are rebuilt from it.
+      ExtractProcessStepsIfRequired();
+      UpdateProcessSteps();
+      UpdateQuickResponseList();
     }
 
     private void OnConversationPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -186,7 +188,7 @@ namespace RenriNex.ViewModels
       {
         UpdateUploadStatus();
       }
-      else if (e.PropertyName == "PropertyStepsContent")
+      else if (e.PropertyName == "ProcessSteps")
       {
         ExtractProcessStepsIfRequired();
       }
@@ -322,8 +324,10 @@ namespace RenriNex.ViewModels
     {
       base.Cleanup();
 
-      // Unsubscribing keeps the long-lived watcher from holding this view model alive after
-      // cleanup.
+      // Unsubscribing keeps the long-lived watcher and conversation from holding this view model
+      // alive after cleanup.
+      Model.PropertyChanged -= OnConversationPropertyChanged;
+      Model.History.CollectionChanged -= OnHistoryChanged;
       if (_watcher != null)
       {
         _watcher.ConversationStatusCanBeChanged -= OnConversationStatusCouldHaveChanged;
@@ -380,9 +384,9 @@ namespace RenriNex.ViewModels
         {
           foreach (var sv in withAutosetFileIfPresent)
           {
-            // Each autoset value needs a matching file in the case folder, newer than
-            // _lastStatusValueUpdate. If any one is missing, no responses are offered.
-            if (!FileUtil.FindFilesInDirectory(Model.Dir, sv.AutosetIfFilespecPresent, System.IO.SearchOption.TopDirectoryOnly, new DateTime?(_lastStatusValueUpdate)).Any())
+            // Each autoset value needs a matching file in the case folder, newer than the last
+            // status update. If any one is missing, no responses are offered.
+            if (!FileUtil.FindFilesInDirectory(Model.Dir, sv.AutosetIfFilespecPresent, System.IO.SearchOption.TopDirectoryOnly, new DateTime?(lastValueUpdate)).Any())
             {
               ResponseOptions.Clear();
               return;

@@ -150,12 +150,13 @@ namespace RenriNex.ViewModels
       IsLoggingIn = false;
       if (ex != null)
       {
-        // A security configuration error only raises ShowMessage. It returns before requery, so
-        // the commands keep their state until something else triggers a requery.
+        // A security configuration error only raises ShowMessage, and then the commands are
+        // requeried as after any other sign-in.
         if (ex is DBDentalShareWindowsSecurityConfigurationException)
         {
           if (ShowMessage != null)
             ShowMessage();
+          CommandManager.InvalidateRequerySuggested();
           return;
         }
         else if (ex is DBDentalShareAuthentificationException)

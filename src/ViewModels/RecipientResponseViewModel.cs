@@ -63,8 +63,8 @@ namespace RenriNex.ViewModels
                 statiDef = _statusConfiguration.GetStatiForAction(conversation.RequestedService.Keyword);
             } catch (Exception exc) {
                 _logger.ErrorFormat("Could not init RecipientResponseViewModel because statis resolving for action {0} failed. {1}", conversation.RequestedService.Keyword, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(exc));
-                // On failure Stati stays null and no history handler is attached, so the later
-                // members that enumerate Stati must not run for this instance.
+                // On failure Stati stays empty and no history handler is attached.
+                Stati = stati;
                 return;
             }
             foreach (var statusDef in statiDef) {
@@ -140,7 +140,7 @@ namespace RenriNex.ViewModels
         /// </summary>
         private void UpdateFilterGroups()
         {
-            var attachCaptionsToUse = Stati.SelectMany(s => s.CurrentValue.AttachFilesCaptions).Distinct().ToList();
+            var attachCaptionsToUse = Stati.Where(s => s.CurrentValue != null).SelectMany(s => s.CurrentValue.AttachFilesCaptions).Distinct().ToList();
             // ToList never returns null, so this branch is always taken, and an empty caption list
             // yields an empty filter list.
             if (attachCaptionsToUse != null)
@@ -267,12 +267,16 @@ namespace RenriNex.ViewModels
                 {
                     IsCancelationRequested = false;
                     IsFileProcessingInProgress = true;
-                    // Collecting the selected files can take time; a failure ends the submit
-                    // without sending anything.
+                    // Collecting the selected files can take time; a failure is shown and ends the
+                    // submit without sending anything.
                     files = await Filters.SelectedFilesAsync;
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
+                    _logger.Error("An error occurred while collecting the files of a reply", ex);
+                    DentalGUIHelper.ExoNotification.Show(ex.Message, true);
+                    // The status update is offered again for the next submit.
+                    this.SendStatusUpdate = StatiToSet.Any();
                     return;
                 }
                 finally

@@ -257,7 +257,7 @@ namespace RenriNex.ViewModels
             _mailRegex = new Regex(@"^[_A-Za-z0-9-\+]+(\.[_A-Za-z0-9-]+)*@[A-Za-z0-9-]+(\.[A-Za-z0-9-]+)*(\.[A-Za-z]{2,})$", RegexOptions.IgnoreCase);
             // Letters, digits, dots and hyphens only, with case ignored.
             _usernameRegex = new Regex(@"^[a-z0-9.\-]+$", RegexOptions.IgnoreCase);
-            _domainRegex = new Regex(@"^(http:\/\/)[\w\-_]+(\.[\w\-_]+)+([\w\-\.,@?^=%&:\/~\+#]*[\w\-\@?^=%&\/~\+#])?", RegexOptions.IgnoreCase);
+            _domainRegex = new Regex(@"^(https?:\/\/)[\w\-_]+(\.[\w\-_]+)+([\w\-\.,@?^=%&:\/~\+#]*[\w\-\@?^=%&\/~\+#])?", RegexOptions.IgnoreCase);
 
             this.CancelCommand = new RelayCommand(this.ExecuteCancel);
             this.RegisterCommand = new RelayCommand(this.ExecuteRegister, this.CanExecuteRegister);
@@ -336,7 +336,7 @@ namespace RenriNex.ViewModels
 
         private string NormalizeURL(string url)
         {
-            if (!string.IsNullOrEmpty(url) && !url.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase))
+            if (!string.IsNullOrEmpty(url) && !url.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) && !url.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase))
             {
                 url = "http://" + url;
             }

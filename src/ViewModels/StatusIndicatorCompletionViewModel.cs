@@ -62,10 +62,10 @@ namespace RenriNex.ViewModels
             if (!Items.Contains(model)) { return true; }
             if (filename == null) { return true; }
 
-            // Returns true when some other entry opens a file whose full path differs from
+            // Returns false when some other entry opens a file whose full path differs from
             // filename but whose file name is the same, both compared case-insensitively. For
-            // example, C:\a\x.png against D:\b\X.PNG matches, while an identical path does not.
-            return Items.Except(new[] { model }).Any(item => 
+            // example, C:\a\x.png against D:\b\X.PNG collides, while an identical path does not.
+            return !Items.Except(new[] { model }).Any(item => 
             { 
                 return item.OpenOnStatusClick == StatusClickInfoOption.File
                      && item.Content != null

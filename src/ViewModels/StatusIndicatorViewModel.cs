@@ -36,7 +36,7 @@ namespace RenriNex.ViewModels
 
         /// <summary>
         /// Blank content is valid unless the value makes it mandatory; a file must not share its
-        /// name with another entry's different file, which the validator answers with true.
+        /// name with another entry's different file, which the validator answers with false.
         /// </summary>
         public bool IsValid
         {
@@ -46,7 +46,7 @@ namespace RenriNex.ViewModels
                 {
                     return !StatusIndicator.StatusClickInfoOptionMandatory;
                 }
-                return OpenOnStatusClick != StatusClickInfoOption.File || FilenameValidator == null || !FilenameValidator.IsFilenameValid(this, Content);
+                return OpenOnStatusClick != StatusClickInfoOption.File || FilenameValidator == null || FilenameValidator.IsFilenameValid(this, Content);
             }
         }
     }

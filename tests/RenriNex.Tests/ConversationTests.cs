@@ -88,6 +88,16 @@ public class ConversationTests : TempDirTest
     }
 
     [Fact]
+    public void WatcherOfAServiceWithoutStatiStartsAndObservesNothing()
+    {
+        _ = Stati;
+        var conv = new Conversation(Dir, "P1", false, new ServiceInfo("Unknown", ""), new List<ConversationEntry> { Entry(Start()) });
+        using var watcher = new ConversationWatcher(conv);
+
+        Assert.Null(Record.Exception(watcher.Start));
+    }
+
+    [Fact]
     public void AttachmentsResolveThroughThePathHintsOfTheJobInfo()
     {
         string other = Path.Combine(Dir, "other");

@@ -103,6 +103,7 @@ public class SettingsAndHelperTests : TempDirTest
     [InlineData("Username", "lab two", false)]
     [InlineData("Name", " ", false)]
     [InlineData("Homepage", "no host", false)]
+    [InlineData("Homepage", "https://lab.example.com", true)]
     [InlineData("Email", "a@b", false)]
     [InlineData("EmailConfirmation", "c@b.com", false)]
     [InlineData("Description", " ", false)]
