@@ -109,14 +109,7 @@ namespace RenriNex
 		/// </summary>
 		public void DetachConversationDialog()
 		{
-			if (_replaceTarget == null || _conversationView == null)
-			{
-				return;
-			}
-
-			SwapElements(_conversationView, _replaceTarget);
-			_conversationView = null;
-			this.CurrentConversation = null;
+			OnConversationViewCloseRequested();
 		}
 
 
@@ -420,9 +413,8 @@ namespace RenriNex
 					_threadGuid2Conversation.Remove(conversation.Model.ThreadGuid);
 					lock (_conv2WatcherMapping)
 					{
-						if (_conv2WatcherMapping.TryGetValue(conversation.Model, out var watcher))
+						if (_conv2WatcherMapping.Remove(conversation.Model, out var watcher))
 						{
-							_conv2WatcherMapping.Remove(conversation.Model);
 							watcher.Dispose();
 						}
 					}

@@ -47,7 +47,6 @@ namespace RenriNex.ViewModels
       private set;
     }
 
-    private DateTime _lastStatusValueUpdate = DateTime.MinValue;
     private StatusConfiguration _statusConfiguration;
     private string _lastValueKeyword;
     private string _lastStatusKeyword;
