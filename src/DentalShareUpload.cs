@@ -68,7 +68,7 @@ namespace RenriNex
             // One token bounds each per-process wait and the overall WaitAll. A setting of 10
             // gives all processes 10 seconds together, not 10 each.
             var killCancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(Config.ApplicationSettings.DentalShareKillWaitForExitTime));
-            bool succeeded = false;
+            bool incompatibleProcessRemains = false;
             var waitForExitTask = new List<Task>();
             foreach (var ic in incompatibleProcesses)
                 try
@@ -80,7 +80,7 @@ namespace RenriNex
                 }
                 catch
                 {
-                    succeeded = true;
+                    incompatibleProcessRemains = true;
                 }
             try
             {
@@ -91,10 +91,10 @@ namespace RenriNex
             catch
             {
                 ExoMessageBox.Show(Config.Translation["DentalShareUploadIncompatibleVersionDetected"], Config.Translation["Warning"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-                succeeded = true;
+                incompatibleProcessRemains = true;
             }
             // False only when every kill went through and all processes exited in time.
-            return succeeded;
+            return incompatibleProcessRemains;
         }
 
         /// <summary>
