@@ -158,12 +158,12 @@ namespace RenriNex
         {
             if (false == Directory.Exists(projectFullPath)) return false;
 
-            UploadWindow usd;
+            UploadWindow uploadWindow;
             string user = null;
             if (treatment.WorkParamsInfo is WorkParamsInfoDentalShare dsInfo)
                 user = dsInfo.Username;
 
-            UploadInfo upload = UploadWindow.ShowFileFilterSelectionDialog(user, treatment.WorkParamsInfo?.Hash, projectFullPath, treatment.GetProjectId(), out usd);
+            UploadInfo upload = UploadWindow.ShowFileFilterSelectionDialog(user, treatment.WorkParamsInfo?.Hash, projectFullPath, treatment.GetProjectId(), out uploadWindow);
             // Check if upload dialog was canceled
             if (null == upload || null == upload.FilesToUpload) return false;
 
@@ -199,7 +199,7 @@ namespace RenriNex
             var conn = DentalShareHelper.Instance.DentalShareConnector;
             // This first lookup only decides whether to ask the user. Any file with a running or
             // finished job triggers the dialog.
-            var fileInfo = FileUploadStatusInfoContainer.Create(conn, project, files2Upload, usd.SelectedRecipient);
+            var fileInfo = FileUploadStatusInfoContainer.Create(conn, project, files2Upload, uploadWindow.SelectedRecipient);
 
             if (fileInfo.HasJobsInProgress)
             {
@@ -229,7 +229,7 @@ namespace RenriNex
             {
                 // The lookup is rebuilt for the narrowed list. Files whose job is still running
                 // are then removed, so they are not queued a second time.
-                fileInfo = FileUploadStatusInfoContainer.Create(conn, project, files2Upload, usd.SelectedRecipient);
+                fileInfo = FileUploadStatusInfoContainer.Create(conn, project, files2Upload, uploadWindow.SelectedRecipient);
                 var alreadyQueued = fileInfo.GetQueued();
                 _logger.DebugFormat("QueueTreatmentForUpload-RemoveAsQueued:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};filesChoosenByUserAfterUploadedDetected={4}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, string.Join(";", alreadyQueued));
                 files2Upload = files2Upload.Except(alreadyQueued).ToList();
