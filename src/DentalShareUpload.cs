@@ -255,22 +255,22 @@ namespace RenriNex
 
                 string metaFile = resultSave.Result;
 
-                JobInfo resultAccumulated = null;
+                JobInfo uploadJobInfo = null;
 
                 // upload the transfer metadata file
-                resultAccumulated = conn.UploadFile(upload.UserName, DentalShareHelper.Instance.Domain, upload.Password, upload.RecipientName, metaFile, project);
-                _logger.DebugFormat("QueueTreatmentForUpload-UploadFile:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};file={4};uploadId={5};summary={6};state={7};reason={8};queuePosition={9};jobKey={10}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, metaFile, resultAccumulated.UploadID, resultAccumulated.Summary, resultAccumulated.Status, resultAccumulated.Reason, resultAccumulated.QueuePosition, resultAccumulated.JobKey);
-                fileJobMapping.Add(metaFile, resultAccumulated);
+                uploadJobInfo = conn.UploadFile(upload.UserName, DentalShareHelper.Instance.Domain, upload.Password, upload.RecipientName, metaFile, project);
+                _logger.DebugFormat("QueueTreatmentForUpload-UploadFile:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};file={4};uploadId={5};summary={6};state={7};reason={8};queuePosition={9};jobKey={10}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, metaFile, uploadJobInfo.UploadID, uploadJobInfo.Summary, uploadJobInfo.Status, uploadJobInfo.Reason, uploadJobInfo.QueuePosition, uploadJobInfo.JobKey);
+                fileJobMapping.Add(metaFile, uploadJobInfo);
 
 
                 // add filter related files
                 foreach (var f in files2Upload)
                 {
-                    resultAccumulated = conn.UploadFile(upload.UserName, DentalShareHelper.Instance.Domain, upload.Password, upload.RecipientName, f, project);
-                    _logger.DebugFormat("QueueTreatmentForUpload-UploadFile:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};file={4};uploadId={5};summary={6};state={7};reason={8};queuePosition={9};jobKey={10}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, f, resultAccumulated.UploadID, resultAccumulated.Summary, resultAccumulated.Status, resultAccumulated.Reason, resultAccumulated.QueuePosition, resultAccumulated.JobKey);
+                    uploadJobInfo = conn.UploadFile(upload.UserName, DentalShareHelper.Instance.Domain, upload.Password, upload.RecipientName, f, project);
+                    _logger.DebugFormat("QueueTreatmentForUpload-UploadFile:projectId={0};projectGuid={1};threadGuid={2};transferGuid={3};file={4};uploadId={5};summary={6};state={7};reason={8};queuePosition={9};jobKey={10}", project, treatment.ProjectGUID, metaData.ThreadGUID, metaData.TransferGUID, f, uploadJobInfo.UploadID, uploadJobInfo.Summary, uploadJobInfo.Status, uploadJobInfo.Reason, uploadJobInfo.QueuePosition, uploadJobInfo.JobKey);
                     // Throws if a file path equals metaFile or repeats; the Distinct step above
                     // removes repeats.
-                    fileJobMapping.Add(f, resultAccumulated);
+                    fileJobMapping.Add(f, uploadJobInfo);
                 }
 
                 var md = new TransferMetadataJobInfo();
