@@ -293,12 +293,12 @@ namespace RenriNex
 
         public static IEnumerable<string> files2Upload = null;
 
-        private static bool check(string strFile, List<FileUploadStatusInfo> ts)
+        private static bool IsSelectedForUpload(string strFile, List<FileUploadStatusInfo> statusInfos)
         {
             string filename = Path.GetFileName(strFile);
             string project = Path.GetFileName(Path.GetDirectoryName(strFile));
 
-            foreach (FileUploadStatusInfo fi in ts)
+            foreach (FileUploadStatusInfo fi in statusInfos)
             {
                 if (null == fi.FullPath)
                 {
