@@ -363,9 +363,9 @@ namespace RenriNex
             // DS file is written into project dir. For path elements that start with
             // project dir, we truncate the start of the string (the project dir itself)
             // and check if the element points to the project dir now.
-            foreach (var jobinfoBestMatch in jobInfos)
+            foreach (var jobInfoEntry in jobInfos)
             {
-                string currentJobFileFullPath = jobinfoBestMatch.Key;
+                string currentJobFileFullPath = jobInfoEntry.Key;
                 // current job file full path is like Path.Combine(conversation.Dir, jobInfo.FileName);
                 string currentJobFileDirFullPath = Path.GetDirectoryName(currentJobFileFullPath);
                 string currentJobFileNameOnly = Path.GetFileName(currentJobFileFullPath);
@@ -375,7 +375,7 @@ namespace RenriNex
                 {
                     currentJobFileDirFullPath = null;
                 }
-                infoInTransferMetadataDir.AddFile(currentJobFileNameOnly, currentJobFileDirFullPath, jobinfoBestMatch.Value.JobKey);
+                infoInTransferMetadataDir.AddFile(currentJobFileNameOnly, currentJobFileDirFullPath, jobInfoEntry.Value.JobKey);
             }
 
 
