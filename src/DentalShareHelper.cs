@@ -1172,19 +1172,19 @@ namespace RenriNex
                 {
                     wnd = new Window();
                     _loginWindow = wnd;
-                    var crtl = new CredentialsControl();
+                    var credentialsControl = new CredentialsControl();
                     var vm = new LoginViewModel();
                     vm.Hint = hint;
                     vm.HideCreateAccount = true;
-                    crtl.DataContext = vm;
-                    wnd.Content = crtl;
+                    credentialsControl.DataContext = vm;
+                    wnd.Content = credentialsControl;
 
                     // This is a tooolwindow
                     ToolWindowBehavior.SetIsAttached(wnd, true);
 
-                    crtl.Width = 320;
-                    crtl.MinHeight = 300;
-                    crtl.Margin = new Thickness(5, 5, 5, 0);
+                    credentialsControl.Width = 320;
+                    credentialsControl.MinHeight = 300;
+                    credentialsControl.Margin = new Thickness(5, 5, 5, 0);
 
                     wnd.SizeToContent = SizeToContent.WidthAndHeight;
                     wnd.Owner = Application.Current.MainWindow;
