@@ -1103,20 +1103,20 @@ namespace RenriNex
                 sleepMsBeforeRetry);
         }
 
-        private static bool TryCopyFile(string srcFilename, string descFilename, int maxTries = 5, int sleepMsBeforeRetry = 200)
+        private static bool TryCopyFile(string srcFilename, string destFilename, int maxTries = 5, int sleepMsBeforeRetry = 200)
         {
             return ExecuteActionUntilCompleteOrTriesExceeded(
-               () => File.Copy(srcFilename, descFilename, true),
-               String.Format("CopyFileRepeatedly:src='{0}';target='{1}'", srcFilename, descFilename),
+               () => File.Copy(srcFilename, destFilename, true),
+               String.Format("CopyFileRepeatedly:src='{0}';target='{1}'", srcFilename, destFilename),
                maxTries,
                sleepMsBeforeRetry);
         }
 
-        private static bool TryMoveFile(string srcFilename, string descFilename, int maxTries = 5, int sleepMsBeforeRetry = 200)
+        private static bool TryMoveFile(string srcFilename, string destFilename, int maxTries = 5, int sleepMsBeforeRetry = 200)
         {
             return ExecuteActionUntilCompleteOrTriesExceeded(
-               () => File.Move(srcFilename, descFilename, MoveOptions.ReplaceExisting | MoveOptions.CopyAllowed),
-               String.Format("MoveFileRepeatedly:src='{0}';target='{1}'", srcFilename, descFilename),
+               () => File.Move(srcFilename, destFilename, MoveOptions.ReplaceExisting | MoveOptions.CopyAllowed),
+               String.Format("MoveFileRepeatedly:src='{0}';target='{1}'", srcFilename, destFilename),
                maxTries,
                sleepMsBeforeRetry);
         }
