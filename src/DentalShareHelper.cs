@@ -787,9 +787,7 @@ namespace RenriNex
 
             try
             {
-                TargetUser[] tu = DentalShareConnector.ListTargetUsers(Username, _domain, Password);
-
-                return tu;
+                return DentalShareConnector.ListTargetUsers(Username, _domain, Password);
             }
             catch (Exception exc)
             {
