@@ -149,10 +149,10 @@ namespace RenriNex
 				return null;
 			}
 
-			IEnumerable<DentalshareTransferMetadata> leatestConversationMetadata = null;
+			IEnumerable<DentalshareTransferMetadata> conversationMetadataByDate = null;
 			try
 			{
-				leatestConversationMetadata = metadataFiles
+				conversationMetadataByDate = metadataFiles
 				.Select(pf => new
 				{
 					fn = pf,
@@ -169,7 +169,7 @@ namespace RenriNex
 				return null;
 			}
 
-			var threadMetadata = leatestConversationMetadata.LastOrDefault(tm => tm.StatusUpdate.Any());
+			var threadMetadata = conversationMetadataByDate.LastOrDefault(tm => tm.StatusUpdate.Any());
 			if (null != threadMetadata)
 			{
 				return threadMetadata.StatusUpdate.Last().GetIdAsString();
@@ -467,10 +467,10 @@ namespace RenriNex
 				isSender ? null : threadStart.Sender
 			);
 
-			Guid threadGUID = threadStart.ProjectGUID.GetValueOrDefault();
-			if (!_projectGuid2Conversation.ContainsKey(threadGUID))
+			Guid threadStartProjectGuid = threadStart.ProjectGUID.GetValueOrDefault();
+			if (!_projectGuid2Conversation.ContainsKey(threadStartProjectGuid))
 			{
-				_projectGuid2Conversation.Add(threadGUID, new ObservableCollection<ConversationViewModel>());
+				_projectGuid2Conversation.Add(threadStartProjectGuid, new ObservableCollection<ConversationViewModel>());
 			}
 
 			ConversationViewModel viewModel = null;
@@ -484,7 +484,7 @@ namespace RenriNex
 				return;
 			}
 
-			ObservableCollection<ConversationViewModel> conversations = _projectGuid2Conversation[threadGUID];
+			ObservableCollection<ConversationViewModel> conversations = _projectGuid2Conversation[threadStartProjectGuid];
 			ConversationViewModel elem = conversations.FirstOrDefault(c => c.Model.RequestDateUtc < conv.RequestDateUtc);
 			int index = -1;
 			if (null != elem)
