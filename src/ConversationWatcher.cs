@@ -132,7 +132,7 @@ namespace RenriNex
         private void ConfigureValues2Observe()
         {
 
-            int startAt_MinusOne = 0; //0 means: check all statusvalues
+            int startIndex = 0; //0 means: check all statusvalues
             // With _forceFilter set, GetLastUpdate is skipped and the fields assigned in
             // CheckForUpdates are used.
             if (_forceFilter || _conversation.GetLastUpdate(ref _lastStatusKeyword, ref _lastStatusValueKeyword, ref _lastStatusValueUpdate))
@@ -145,14 +145,14 @@ namespace RenriNex
                         _lastStatusValueKeyword) != null;
                 });
                 //set the start index at the next status (index+1) or 0 if the status was not found
-                startAt_MinusOne = statusIndex + 1;
-                if (startAt_MinusOne <= 0)
-                    startAt_MinusOne = 0;
+                startIndex = statusIndex + 1;
+                if (startIndex <= 0)
+                    startIndex = 0;
             }
 
             _valuesWithAutosetFilterToObserve =
             (
-                from s in _statiForAction.Skip(startAt_MinusOne)
+                from s in _statiForAction.Skip(startIndex)
                     // In the moment no filter can be set for a status value which is not available for quick response, this automatic
                     // is for setting status values automatically but only the values with a quick response will be set automatically
                     // if the values only have an auto set filter, only the auto set filter can change them. A quick response
@@ -187,15 +187,15 @@ namespace RenriNex
                     return; //skip events for transfermetadata
 
                 // No break: when several values match, the last one in configuration order wins.
-                foreach (var valuesToCheck in _valuesWithAutosetFilterToObserve)
+                foreach (var valueToCheck in _valuesWithAutosetFilterToObserve)
                 {
                     // Matches either a file found in the top directory, using the last update time
                     // as cutoff, or the created file's own name.
-                    if (FileUtil.FindFilesInDirectory(_conversation.Dir, valuesToCheck.AutosetIfFilespecPresent, SearchOption.TopDirectoryOnly,
+                    if (FileUtil.FindFilesInDirectory(_conversation.Dir, valueToCheck.AutosetIfFilespecPresent, SearchOption.TopDirectoryOnly,
                         _lastStatusValueUpdate).Any()
-                        || (fileName != null) && FileUtil.IsFilenameMatchesWildcard(fileName, valuesToCheck.AutosetIfFilespecPresent))
+                        || (fileName != null) && FileUtil.IsFilenameMatchesWildcard(fileName, valueToCheck.AutosetIfFilespecPresent))
                     {
-                        statusValueWithFilterSetToUse = valuesToCheck;
+                        statusValueWithFilterSetToUse = valueToCheck;
                     }
 
                 }
