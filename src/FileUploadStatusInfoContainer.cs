@@ -117,7 +117,7 @@ namespace RenriNex
         /// </summary>
         public List<string> GetFilesForUpload(bool reuploadUploaded = false)
         {
-            var newGetFilesForUpload = new List<string>();
+            var filesForUpload = new List<string>();
 
             foreach (var update in this)
             {
@@ -132,7 +132,7 @@ namespace RenriNex
                         if (!reuploadUploaded && fileInfo.status.GetValueOrDefault(false))
                             continue; // Don't upload file if already uploaded
 
-                        newGetFilesForUpload.Add(file);
+                        filesForUpload.Add(file);
                     }
                 }
                 else if (fileInfo.selected && fileInfo.Project.Equals(_projectId) && fileInfo.Filename.Equals(filename))
@@ -140,10 +140,10 @@ namespace RenriNex
                     if (!reuploadUploaded && fileInfo.status.GetValueOrDefault(false))
                         continue; // Don't upload file if already uploaded
 
-                    newGetFilesForUpload.Add(file);
+                    filesForUpload.Add(file);
                 }
             }
-            return newGetFilesForUpload;
+            return filesForUpload;
         }
 
         /// <summary>
@@ -154,11 +154,11 @@ namespace RenriNex
         {
             FileUploadStatusInfoContainer newFile2Status = new FileUploadStatusInfoContainer(projectId, recipient);
 
-            JobInfo[] di = null;
+            JobInfo[] uploadJobs = null;
 
             try
             {
-                di = conn.ListUploadJobs();
+                uploadJobs = conn.ListUploadJobs();
             }
             catch (Exception e)
             {
@@ -168,35 +168,35 @@ namespace RenriNex
             //files2Upload is a list of paths that leads a certain file and contains also the upcoming filename
             foreach (string strFile in files2Upload)
             {
-                string th = Path.GetFileName(strFile);
+                string uploadFileName = Path.GetFileName(strFile);
                 FileUploadStatusInfo file2Status = new FileUploadStatusInfo();
                 file2Status.Project = projectId;
-                file2Status.Filename = th;
+                file2Status.Filename = uploadFileName;
                 file2Status.Recipient = recipient;
                 newFile2Status.Add(strFile, file2Status);
 
                 // A job matches only when project, file name and recipient all agree. If several
                 // jobs match, the last one in the list wins.
-                foreach (JobInfo ssl in di)
+                foreach (JobInfo uploadJob in uploadJobs)
                 {
                     if (
-                         ssl.Project.Equals(projectId)
-                        && ssl.Filename.Equals(th)
-                        && ssl.Recipient.Equals(recipient)
+                         uploadJob.Project.Equals(projectId)
+                        && uploadJob.Filename.Equals(uploadFileName)
+                        && uploadJob.Recipient.Equals(recipient)
                         )
                     {
-                        file2Status.FullPath = ssl.FullPath;
-                        file2Status.JobKey = ssl.JobKey;
+                        file2Status.FullPath = uploadJob.FullPath;
+                        file2Status.JobKey = uploadJob.JobKey;
 
                         // A Modified job counts as not uploaded even when Finished. Status text is
                         // compared exactly, and any unlisted status counts as in progress.
-                        if (ssl.Modified
-                            || ssl.Status.Equals("Stopped")
-                            || ssl.Status.Equals("Canceled")
-                            || ssl.Status.Equals("Aborted")
+                        if (uploadJob.Modified
+                            || uploadJob.Status.Equals("Stopped")
+                            || uploadJob.Status.Equals("Canceled")
+                            || uploadJob.Status.Equals("Aborted")
                             )
                             file2Status.status = null; //Not uploaded
-                        else if (ssl.Status.Equals("Finished"))
+                        else if (uploadJob.Status.Equals("Finished"))
                             file2Status.status = true; //Uploaded
                         else
                             file2Status.status = false;
