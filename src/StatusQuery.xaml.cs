@@ -12,7 +12,7 @@ namespace RenriNex;
 /// </summary>
 public partial class StatusQuery : Window
 {
-    private FileUploadStatusInfoContainer aufList;
+    private FileUploadStatusInfoContainer uploadStatusInfos;
 
     public bool ReuploadUploadedFiles
     {
@@ -20,14 +20,14 @@ public partial class StatusQuery : Window
         get => cbReuploadAgain.IsChecked.GetValueOrDefault();
     }
 
-    public StatusQuery(FileUploadStatusInfoContainer ji)
+    public StatusQuery(FileUploadStatusInfoContainer uploadInfos)
     {
         InitializeComponent();
         DentalConfig.VisualTreeConfigurator.Walk(this);
     
         Title = DentalConfig.ConfigBase.Translation[Title];
-        aufList = ji;
-        lv.ItemsSource = aufList.GetUploadInfos();
+        uploadStatusInfos = uploadInfos;
+        lv.ItemsSource = uploadStatusInfos.GetUploadInfos();
         // The rows are generated after the walk above; walking again on layout reaches them too.
         lv.LayoutUpdated += (s, o) => DentalConfig.VisualTreeConfigurator.Walk(lv);
 
@@ -72,6 +72,6 @@ public partial class StatusQuery : Window
         // Written here too, so AnySelected does not depend on when the binding updates the row.
         ((FileUploadStatusInfo)((FrameworkElement)sender).DataContext).selected = false;
         // Re-enabled if any other row is still selected.
-        this.bOk.IsEnabled = aufList.AnySelected;
+        this.bOk.IsEnabled = uploadStatusInfos.AnySelected;
     }
 }
