@@ -704,8 +704,7 @@ namespace RenriNex
 			{
 				case StatusClickInfoOption.ShowNotes:
 
-					var msg = content;
-					DentalConfig.SolverenMessageBox.Show(Application.Current.MainWindow, msg, DentalConfig.ConfigBase.Translation["Dentalshare.StatusUpdateNotes"]);
+					DentalConfig.SolverenMessageBox.Show(Application.Current.MainWindow, content, DentalConfig.ConfigBase.Translation["Dentalshare.StatusUpdateNotes"]);
 					break;
 				case StatusClickInfoOption.HTTPLink:
 					if (Regex.IsMatch(content, "^http(s)?://"))
