@@ -235,7 +235,7 @@ namespace RenriNex
             }
         }
 
-        #region IDisposable Sup[
+        #region IDisposable Support
         //implemented Standard-Dispose-Pattern
         //https://docs.microsoft.com/en-us/dotnet/standard/garbage-collection/implementing-dispose
 
