@@ -215,32 +215,18 @@ namespace RenriNex
        
         protected void OnUploadCompleted(Guid projectId, Guid threadId)
         {
-            // The handler is copied to a local so that an unsubscribe between the null check and
-            // the call cannot leave it null.
-            var e = UploadCompleted;
-            if (e != null)
-            {
-                e(projectId, threadId);
-            }
+            UploadCompleted?.Invoke(projectId, threadId);
         }
 
         protected void OnUploadFailed(Guid projectId, Guid threadId, string reason)
         {
-            var e = UploadFailed;
-            if (e != null)
-            {
-                e(projectId, threadId, reason);
-            }
+            UploadFailed?.Invoke(projectId, threadId, reason);
 
         }
 
         protected void OnUploadUnknown(Guid projectId,Guid threadId)
         {
-            var e = UploadUnknown;
-            if (e != null)
-            {
-                e(projectId, threadId);
-            }
+            UploadUnknown?.Invoke(projectId, threadId);
         }
 
         /// <summary>
