@@ -68,11 +68,10 @@ namespace RenriNex
         /// </summary>
         internal static string GetDescription(string statusKeyword, string valueKeyword,string valueDefaultDescription, bool useStandaloneTranslation = false)
         {
-            var s = valueKeyword;
-            if (String.IsNullOrEmpty(s))
-                return s;
+            if (String.IsNullOrEmpty(valueKeyword))
+                return valueKeyword;
 
-            var sOut = s;
+            var sOut = valueKeyword;
 
             if (useStandaloneTranslation && ConfigBase.Translation.TryTranslate($"Dentalshare.StatusIndicator.{statusKeyword}.{valueKeyword}", ref sOut))
                 return sOut;
