@@ -188,7 +188,7 @@ namespace RenriNex.Model
             return ExtractUsernameFromMakro(fileName, "to");
         }
 
-        private static object _dataTimeLockObject = new object();
+        private static object _dateTimeLockObject = new object();
         private static readonly Regex _dateRegex = new Regex(dateRegexStr, RegexOptions.Compiled);
 
         private static DateTime GetDateTimeUtc()
@@ -196,7 +196,7 @@ namespace RenriNex.Model
             var dateTimeUtc = DateTime.MinValue;
 
             // ATTENTION - THIS METHOD IS USED TO ENSURE THAT TWO FILES HAVE DIFFERENT TIMESTAMPS
-            lock (_dataTimeLockObject)
+            lock (_dateTimeLockObject)
             {
                 // The sleep sits inside the lock, so concurrent callers are serialized and each
                 // returned time lies at least the configured wait after the previous one. With a
