@@ -479,13 +479,13 @@ namespace RenriNex.Model
                 return null;
             }
 
-            var endOfRecipients = string2ExtractFrom.IndexOf(")", indexOf, StringComparison.Ordinal);
-            if (endOfRecipients == -1)
+            var endOfUsername = string2ExtractFrom.IndexOf(")", indexOf, StringComparison.Ordinal);
+            if (endOfUsername == -1)
             {
                 return null;
             }
 
-            return string2ExtractFrom.Substring(indexOf + work.Length, endOfRecipients - (indexOf + work.Length));
+            return string2ExtractFrom.Substring(indexOf + work.Length, endOfUsername - (indexOf + work.Length));
 
         }
     }
