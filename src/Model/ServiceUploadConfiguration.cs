@@ -63,18 +63,18 @@ namespace RenriNex.Model
             // and case-sensitively, so "STL" and "stl" both remain and both match the same group.
             foreach (var afc in service.AttachFilesCaptions.Distinct())
             {
-                var filterFroup = this.FilterGroups.FirstOrDefault(a => string.Equals(a.Keyword, afc.FilterKeyword, StringComparison.InvariantCultureIgnoreCase));
-                if (filterFroup != null)
+                var matchingFilterGroup = this.FilterGroups.FirstOrDefault(a => string.Equals(a.Keyword, afc.FilterKeyword, StringComparison.InvariantCultureIgnoreCase));
+                if (matchingFilterGroup != null)
                 {
                     // A new group is built for each caption so that the caption's Preselected
                     // value, when given, overrides the group default without changing the
                     // configured group object.
                     result.Add(new FilterGroup()
                     {
-                        FilterDefinitions = filterFroup.FilterDefinitions,
-                        Keyword = filterFroup.Keyword,
-                        IsPreselected = afc.IsPreselected ?? filterFroup.IsPreselected,
-                        CustomFunctions = filterFroup.CustomFunctions
+                        FilterDefinitions = matchingFilterGroup.FilterDefinitions,
+                        Keyword = matchingFilterGroup.Keyword,
+                        IsPreselected = afc.IsPreselected ?? matchingFilterGroup.IsPreselected,
+                        CustomFunctions = matchingFilterGroup.CustomFunctions
                     });
                 }
             }
