@@ -259,10 +259,10 @@ namespace RenriNex.Model
         /// <returns></returns>
         public StatusValue GetLastValueOrDefault(Status status)
         {
-            var newestValue = new List<int>(status.StatusValues.Count);
+            var lastIndexByValue = new List<int>(status.StatusValues.Count);
             for (int i = 0; i < status.StatusValues.Count; i++)
             {
-                newestValue.Add(-1);
+                lastIndexByValue.Add(-1);
             }
 
             int maxPos;
@@ -276,16 +276,16 @@ namespace RenriNex.Model
                     // Each slot holds the History index of the last entry that carries that value,
                     // or -1 if none does. For values [A, B, C] last seen in entries 2, never and
                     // 5, the list is [2, -1, 5].
-                    newestValue[status.StatusValues.IndexOf(sv)] = History.IndexOf(lastStatusByValue);
+                    lastIndexByValue[status.StatusValues.IndexOf(sv)] = History.IndexOf(lastStatusByValue);
                 }
             }
             // Max throws on an empty list, so the status must have at least one value. With [2,
             // -1, 5] the max is 5, which selects C. If two values share one entry, the one listed
             // first in StatusValues wins, not the one sent last in that entry.
-            maxPos = newestValue.Max();
+            maxPos = lastIndexByValue.Max();
             if (maxPos > -1)
             {
-                return status.StatusValues[newestValue.IndexOf(maxPos)];
+                return status.StatusValues[lastIndexByValue.IndexOf(maxPos)];
             }
             //else return first default value if any entry found in conversation history
             return status.StatusValues.FirstOrDefault(sv => sv.IsDefault);
