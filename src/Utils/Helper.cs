@@ -33,17 +33,17 @@ internal class Helper
     /// </summary>
     public static string GetFileDialogFilter(bool includeAllSupportedAsOption)
     {
-        var dialog = DirectAttachableExtensions.Select(kvp =>
+        var filterEntries = DirectAttachableExtensions.Select(kvp =>
             string.Format("{0}|{1}", ConfigBase.Translation[kvp.Key],
                 string.Join(";", kvp.Value.Select(ext => "*" + ext)))).ToList();
 
         if (includeAllSupportedAsOption)
         {
-            dialog.Insert(0, string.Format("{0}|{1}", ConfigBase.Translation["Dentalshare.FileAttachmentType.Any"],
+            filterEntries.Insert(0, string.Format("{0}|{1}", ConfigBase.Translation["Dentalshare.FileAttachmentType.Any"],
                 string.Join(";", GetSupportedExtensions().Select(ext => "*" + ext))));
         }
 
-        return string.Join("|", dialog);
+        return string.Join("|", filterEntries);
     }
 
     /// <summary>
