@@ -365,7 +365,7 @@ namespace RenriNex.Model
         /// <returns></returns>
         internal bool GetLastUpdate(ref string statusKeyword, ref string statusValueKeyword, ref DateTime updateTimeUtc)
         {
-            // Unlike the overload below, this skips trailing entries without indicators.
+            // Like the overload below, this skips trailing entries without indicators.
             var lastChange = History.LastOrDefault(he => he.Stati != null && he.Stati.Any());
 
             if (lastChange == null)
