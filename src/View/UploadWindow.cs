@@ -91,9 +91,9 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     this.InitializeComponent();
     this.DataContext = (object) this;
     this._domain2Use = DentalShareHelper.Instance.Domain;
-    DentalShareHelper.Instance.LoginFinished += new LoginFinishedHandler(this.test_LoginFinished);
+    DentalShareHelper.Instance.LoginFinished += new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
     // However the window closes, the long-lived helper must not keep it.
-    this.Closed += (s, e) => DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.test_LoginFinished);
+    this.Closed += (s, e) => DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
     this.MainLoginViewModel = new MainLoginViewModel();
     this.Title = ConfigBase.Translation[this.Title];
     VisualTreeConfigurator.Walk((DependencyObject) this);
@@ -159,7 +159,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     propertyChanged(this, new PropertyChangedEventArgs(propertyName));
   }
 
-  private void test_LoginFinished(Exception ex)
+  private void DentalShareHelper_LoginFinished(Exception ex)
   {
     if (this._isClosing)
       return;
@@ -366,7 +366,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
   private void CloseMe(bool dialogResult)
   {
     this._isClosing = true;
-    DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.test_LoginFinished);
+    DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
     this.DialogResult = new bool?(dialogResult);
     this.Close();
   }
