@@ -80,7 +80,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     }
   };
   private readonly Size LoginModeSize = new Size(530.0, 650.0);
-  private Size UploadModeSize = new Size((double) DentalDB.Config.ApplicationSettings.DentalShareUploadWindowWidth, (double) DentalDB.Config.ApplicationSettings.DentalShareUploadWindowHeight);
+  private Size UploadModeSize = new Size(DentalDB.Config.ApplicationSettings.DentalShareUploadWindowWidth, DentalDB.Config.ApplicationSettings.DentalShareUploadWindowHeight);
   private string _domain2Use;
   private MainLoginViewModel _mainLoginViewModel;
   private FileSelectionControl _fileSelectionControl;
@@ -89,14 +89,14 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
   private UploadWindow()
   {
     this.InitializeComponent();
-    this.DataContext = (object) this;
+    this.DataContext = this;
     this._domain2Use = DentalShareHelper.Instance.Domain;
     DentalShareHelper.Instance.LoginFinished += new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
     // However the window closes, the long-lived helper must not keep it.
     this.Closed += (s, e) => DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
     this.MainLoginViewModel = new MainLoginViewModel();
     this.Title = ConfigBase.Translation[this.Title];
-    VisualTreeConfigurator.Walk((DependencyObject) this);
+    VisualTreeConfigurator.Walk(this);
     if (DentalDB.Config.ApplicationSettings.AutoStyleTextBlock)
       this.SetResourceReference(Control.ForegroundProperty, "BlackBrush");
     this.RootContainer.Width = this.LoginModeSize.Width;
@@ -125,7 +125,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     this.ProjectId = projectId;
     this.UsernamePreselection = usernamePreselection;
     this.WorkparamsHash = workparamsHash;
-    this._fileSelectionControl = new FileSelectionControl((IUploadInfoController) this, (IEnumerable<FilterGroup>) DentalShareHelper.Instance.Settings.CopyRules);
+    this._fileSelectionControl = new FileSelectionControl(this, DentalShareHelper.Instance.Settings.CopyRules);
     this.Width = this.LoginModeSize.Width;
     this.Height = this.LoginModeSize.Height;
     this.Closing += new CancelEventHandler(this.UploadWindow_Closing);
@@ -190,7 +190,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
       this.ccContentContainer.VerticalAlignment = VerticalAlignment.Stretch;
       this.ccContentContainer.VerticalContentAlignment = VerticalAlignment.Stretch;
       this.DentalShareLogo.Visibility = Visibility.Hidden;
-      this.ccContentContainer.Content = (object) this._fileSelectionControl;
+      this.ccContentContainer.Content = this._fileSelectionControl;
       this.AnimateWindowSize(this.UploadModeSize.Width, this.UploadModeSize.Height);
       this._fileSelectionControl.Activate();
     }
@@ -257,7 +257,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     this.DentalShareLogo.Visibility = Visibility.Visible;
     DentalShareHelper.Instance.Logout();
     this.loginControl.Visibility = Visibility.Visible;
-    this.ccContentContainer.Content = (object) null;
+    this.ccContentContainer.Content = null;
     this.ccContentContainer.VerticalAlignment = VerticalAlignment.Bottom;
     this.ccContentContainer.VerticalContentAlignment = VerticalAlignment.Bottom;
     this.AnimateWindowSize(this.LoginModeSize.Width, this.LoginModeSize.Height);
@@ -324,7 +324,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     {
       instance = dialog;
       bool? nullable = dialog.ShowDialog();
-      return !nullable.GetValueOrDefault() ? (UploadInfo) null : new UploadInfo(DentalShareHelper.Instance.Username, DentalShareHelper.Instance.Password, dialog.SelectedRecipient, dialog.RequestedService, dialog.SelectedFiles);
+      return !nullable.GetValueOrDefault() ? null : new UploadInfo(DentalShareHelper.Instance.Username, DentalShareHelper.Instance.Password, dialog.SelectedRecipient, dialog.RequestedService, dialog.SelectedFiles);
     }
     finally
     {
@@ -367,7 +367,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
   {
     this._isClosing = true;
     DentalShareHelper.Instance.LoginFinished -= new LoginFinishedHandler(this.DentalShareHelper_LoginFinished);
-    this.DialogResult = new bool?(dialogResult);
+    this.DialogResult = dialogResult;
     this.Close();
   }
 
