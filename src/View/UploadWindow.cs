@@ -153,10 +153,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
 
   protected void RaisePropertyChanged(string propertyName)
   {
-    PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
-    if (propertyChanged == null)
-      return;
-    propertyChanged(this, new PropertyChangedEventArgs(propertyName));
+    this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
   }
 
   private void DentalShareHelper_LoginFinished(Exception ex)
@@ -198,12 +195,11 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
 
   private void AnimateWindowSize(double newWidth, double newHeight)
   {
-    UploadWindow window = this;
-    window.Width = 0.0;
-    window.Height = 0.0;
-    window.SizeToContent = SizeToContent.WidthAndHeight;
-    double left = window.Left;
-    double top = window.Top;
+    this.Width = 0.0;
+    this.Height = 0.0;
+    this.SizeToContent = SizeToContent.WidthAndHeight;
+    double left = this.Left;
+    double top = this.Top;
     double actualWidth = this.RootContainer.ActualWidth;
     double actualHeight = this.RootContainer.ActualHeight;
     double newLeft = Math.Max(0.0, left - (newWidth - actualWidth) / 2.0);
@@ -212,8 +208,8 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     {
       this.RootContainer.Width = newWidth;
       this.RootContainer.Height = newHeight;
-      window.Left = newLeft;
-      window.Top = newTop;
+      this.Left = newLeft;
+      this.Top = newTop;
     }
     else
     {
@@ -233,14 +229,14 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
         animation = new DoubleAnimation(newLeft, new Duration(TimeSpan.FromMilliseconds(100.0)));
         positionStoryboard.Children.Add(animation);
         Storyboard.SetTargetProperty(animation, new PropertyPath("Left", new object[0]));
-        Storyboard.SetTarget(animation, window);
+        Storyboard.SetTarget(animation, this);
       }
       if (actualHeight < newHeight)
       {
         animation = new DoubleAnimation(newTop, new Duration(TimeSpan.FromMilliseconds(100.0)));
         positionStoryboard.Children.Add(animation);
         Storyboard.SetTargetProperty(animation, new PropertyPath("Top", new object[0]));
-        Storyboard.SetTarget(animation, window);
+        Storyboard.SetTarget(animation, this);
       }
       positionStoryboard.Begin();
     }
