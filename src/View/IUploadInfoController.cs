@@ -23,7 +23,7 @@ public interface IUploadInfoController
 
     void OpenDentalShareWithCurrentGroup();
     void ForgotPassword();
-    void ApplyFileSelection(IEnumerable<string> filters, string recipientName, ServiceInfo requestedService);
+    void ApplyFileSelection(IEnumerable<string> filesSelected, string recipientName, ServiceInfo requestedService);
 
     /// <summary>
     /// ProjectId is the only member with a setter here; everything else is read-only to callers of

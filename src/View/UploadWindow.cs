@@ -319,8 +319,8 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
     try
     {
       instance = dialog;
-      bool? nullable = dialog.ShowDialog();
-      return !nullable.GetValueOrDefault() ? null : new UploadInfo(DentalShareHelper.Instance.Username, DentalShareHelper.Instance.Password, dialog.SelectedRecipient, dialog.RequestedService, dialog.SelectedFiles);
+      bool? dialogResult = dialog.ShowDialog();
+      return !dialogResult.GetValueOrDefault() ? null : new UploadInfo(DentalShareHelper.Instance.Username, DentalShareHelper.Instance.Password, dialog.SelectedRecipient, dialog.RequestedService, dialog.SelectedFiles);
     }
     finally
     {
@@ -342,7 +342,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
   public void ApplyFileSelection(
     IEnumerable<string> filesSelected,
     string recipientName,
-    ServiceInfo requestAction)
+    ServiceInfo requestedService)
   {
     this.DentalShareLogo.Visibility = Visibility.Visible;
     // canceled
@@ -351,7 +351,7 @@ public partial class UploadWindow : Window, IUploadInfoController, INotifyProper
       this.CloseMe(false);
       return;
     }
-    this.RequestedService = requestAction;
+    this.RequestedService = requestedService;
     this.SelectedRecipient = recipientName;
     this.SelectedFiles = filesSelected;
     this.CloseMe(true);
