@@ -22,7 +22,7 @@ public partial class RegistrationControl : UserControl, IComponentConnector
   public RegistrationControl()
   {
     this.InitializeComponent();
-    VisualTreeConfigurator.Walk((DependencyObject) this);
+    VisualTreeConfigurator.Walk(this);
     this.DataContextChanged += new DependencyPropertyChangedEventHandler(this.RegistrationControl_DataContextChanged);
   }
 
@@ -43,9 +43,9 @@ public partial class RegistrationControl : UserControl, IComponentConnector
     newValue.ShowRegistrationDoneMessage += new Action<string>(this.DoShowRegistrationDoneMessage);
   }
 
-  private void DoShowRegistrationDoneMessage(string obj)
+  private void DoShowRegistrationDoneMessage(string message)
   {
-    ExoNotification.Show(obj, string.Empty, MessageBoxImage.Asterisk, true);
+    ExoNotification.Show(message, string.Empty, MessageBoxImage.Asterisk, true);
   }
 
   private void DoShowErrorMessage(string message, string title)
