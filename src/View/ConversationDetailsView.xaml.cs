@@ -58,10 +58,10 @@ public partial class ConversationDetailsView : UserControl
             var originalContent = Content;
 
             // Wrap our real content so that the prototype overlay is shown above it
-            PrototypeOverlayContentControl iccd = new PrototypeOverlayContentControl();
+            PrototypeOverlayContentControl overlayControl = new PrototypeOverlayContentControl();
             Content = null;
-            Content = iccd;
-            iccd.Content = originalContent;
+            Content = overlayControl;
+            overlayControl.Content = originalContent;
         }
     }
 
