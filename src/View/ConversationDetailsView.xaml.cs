@@ -67,11 +67,7 @@ public partial class ConversationDetailsView : UserControl
 
     private void Button_Click(object o, EventArgs e)
     {
-        var converationCloseRequested = CloseRequested;
-        if (converationCloseRequested != null)
-        {
-            converationCloseRequested();
-        }
+        CloseRequested?.Invoke();
     }
 
     /// <summary>
