@@ -256,7 +256,7 @@ namespace RenriNex.View
 			DataContext = this;
 		}
 
-		public FileSelectionControl(IUploadInfoController controller, IEnumerable<FilterGroup>? ffp)
+		public FileSelectionControl(IUploadInfoController controller, IEnumerable<FilterGroup>? copyRules)
 			: this()
 		{
 			_controller = controller;
@@ -617,10 +617,10 @@ namespace RenriNex.View
 						{
 							if (notifyTaskCompletion.IsSuccessfullyCompleted)
 							{
-								var suc = notifyTaskCompletion.Result;
-								if (suc is not null)
+								var uploadConfiguration = notifyTaskCompletion.Result;
+								if (uploadConfiguration is not null)
 								{
-									var filters = suc.GetFiltersForService(RequestedService!.Keyword);
+									var filters = uploadConfiguration.GetFiltersForService(RequestedService!.Keyword);
 									if (filters is not null)
 									{
 										var cts = new CancellationTokenSource();
