@@ -712,8 +712,7 @@ namespace RenriNex.View
 
 		protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
 		{
-			var handler = PropertyChanged;
-			handler?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		}
 
 		#endregion
