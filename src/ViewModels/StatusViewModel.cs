@@ -135,7 +135,7 @@ public class StatusViewModel: ViewModelBase
         if (this.CurrentValue.OnStatusClickInfoOption == StatusClickInfoOption.File)
             Messenger.Default.Send(new OpenFileDialogMessageBuilder()
                 .WithSingleFileSelection(this.OnOpenFileDialog)
-                .Build(), "bef800f1-0f75-4f75-be8a-20b35d51e6f9");
+                .Build(), Tokens.OpenFileDialogToken);
     }
 
     private void ExecuteRemoveFile()
