@@ -76,7 +76,7 @@ namespace RenriNex.ViewModels
         {
           return string.Empty;
         }
-        return ConfigBase.Translation[string.Format("QuickResponse.Status.{0}", (object) keyword)];
+        return ConfigBase.Translation[string.Format("QuickResponse.Status.{0}", keyword)];
       }
     }
 
@@ -385,7 +385,7 @@ namespace RenriNex.ViewModels
           {
             // Each autoset value needs a matching file in the case folder, newer than the last
             // status update. If any one is missing, no responses are offered.
-            if (!FileUtil.FindFilesInDirectory(Model.Dir, sv.AutosetIfFilespecPresent, System.IO.SearchOption.TopDirectoryOnly, new DateTime?(lastValueUpdate)).Any())
+            if (!FileUtil.FindFilesInDirectory(Model.Dir, sv.AutosetIfFilespecPresent, System.IO.SearchOption.TopDirectoryOnly, lastValueUpdate).Any())
             {
               ResponseOptions.Clear();
               return;
