@@ -85,10 +85,10 @@ namespace RenriNex.ViewModels
       get
       {
         string description = Model.RequestedService.Description;
-        int num = Model.ConversationNumber.GetValueOrDefault(1);
-        if (num > 1)
+        int conversationNumber = Model.ConversationNumber.GetValueOrDefault(1);
+        if (conversationNumber > 1)
         {
-          description = string.Format("{0} ({1})", description, num);
+          description = string.Format("{0} ({1})", description, conversationNumber);
         }
         return description;
       }
