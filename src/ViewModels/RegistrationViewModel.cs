@@ -305,16 +305,12 @@ namespace RenriNex.ViewModels
 
         protected void RaiseShowRegistrationDoneMessage()
         {
-            Action<string> action = ShowRegistrationDoneMessage;
-            if (action != null)
-                action(ConfigBase.Translation["DentalShare.Registration.RegistrationSucceeded"]);
+            ShowRegistrationDoneMessage?.Invoke(ConfigBase.Translation["DentalShare.Registration.RegistrationSucceeded"]);
         }
 
         protected void RaiseShowErrorMessage(string message, string title)
         {
-            Action<string, string> action = ShowErrorMessage;
-            if (action != null)
-                action(message, title);
+            ShowErrorMessage?.Invoke(message, title);
         }
 
         private void ExecuteCancel()

@@ -39,9 +39,7 @@ namespace RenriNex.ViewModels
 
         private void ExecuteOkCommand()
         {
-            // Copied to a local so the null check and the call see the same delegate.
-            var handler = OnOkButtonClicked;
-            if (handler != null) { handler(); }
+            OnOkButtonClicked?.Invoke();
         }
         private bool CanExecuteOkCommand()
         {
@@ -51,8 +49,7 @@ namespace RenriNex.ViewModels
 
         private void ExecuteCancelCommand()
         {
-            var handler = OnCancelButtonClicked;
-            if (handler != null) { handler(); }
+            OnCancelButtonClicked?.Invoke();
         }
 
         bool IFileNameValidator.IsFilenameValid(StatusIndicatorViewModel model, string filename)
