@@ -152,12 +152,7 @@ namespace RenriNex.ViewModels
 
         private void ItemClicked()
         {
-            // The action is copied to a local first, so a concurrent reset to null between the
-            // check and the call cannot cause a null call.
-            Action action = ClickAction;
-            if (action != null) {
-                action();
-            }
+            ClickAction?.Invoke();
         }
     }
 }
