@@ -800,7 +800,7 @@ namespace RenriNex
 		private void OnOpenFileDialog(OpenFileDialogMessage msg)
 		{
 			Forms.OpenFileDialog fd = new Forms.OpenFileDialog();
-			fd.Multiselect = msg.AllowMultipleFileSection;
+			fd.Multiselect = msg.AllowMultipleFileSelection;
 
 			if (!string.IsNullOrEmpty(msg.Filters))
 			{
@@ -814,7 +814,7 @@ namespace RenriNex
 
 			if (fd.ShowDialog() == Forms.DialogResult.OK)
 			{
-				if (msg.AllowMultipleFileSection)
+				if (msg.AllowMultipleFileSelection)
 				{
 					msg.CallbackMulti(fd.FileNames);
 				}

@@ -16,7 +16,7 @@ public class OpenFileDialogMessage : MessageBase
     /// <summary>
     /// Multi-selection is implied by a multi callback being set. There is no separate flag.
     /// </summary>
-    public bool AllowMultipleFileSection => this.CallbackMulti != null;
+    public bool AllowMultipleFileSelection => this.CallbackMulti != null;
 
     internal OpenFileDialogMessage(Action<string[]> callbackMulti, Action<string> callbackSingle, string filter, string initialDirectory)
     {

@@ -93,8 +93,8 @@ public class SettingsAndHelperTests : TempDirTest
 
         var message = single.Build();
 
-        Assert.Equal((false, "*.stl", Dir), (message.AllowMultipleFileSection, message.Filters, message.InitialDirectory));
-        Assert.True(new OpenFileDialogMessageBuilder().WithMultipleFileSelection(f => { }).Build().AllowMultipleFileSection);
+        Assert.Equal((false, "*.stl", Dir), (message.AllowMultipleFileSelection, message.Filters, message.InitialDirectory));
+        Assert.True(new OpenFileDialogMessageBuilder().WithMultipleFileSelection(f => { }).Build().AllowMultipleFileSelection);
         Assert.Throws<InvalidOperationException>(() => single.WithMultipleFileSelection(f => { }));
     }
 
