@@ -98,7 +98,7 @@ public class StatusViewModel: ViewModelBase
         set { this.Set(() => this.SelectedFile, ref _selectedFile, value); }
     }
 
-    public ICommand RemoveFileCommad { get; private set; }
+    public ICommand RemoveFileCommand { get; private set; }
 
     public string Link
     {
@@ -125,7 +125,7 @@ public class StatusViewModel: ViewModelBase
         _defaultValue = conversation.GetLastValueOrDefault(status);
         this.CurrentValue = _defaultValue;
         AddInfoCommand = new RelayCommand(this.ExecuteAddInfo);
-        RemoveFileCommad = new RelayCommand(this.ExecuteRemoveFile);
+        RemoveFileCommand = new RelayCommand(this.ExecuteRemoveFile);
     }
 
     private void ExecuteAddInfo()
