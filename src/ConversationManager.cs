@@ -52,7 +52,7 @@ namespace RenriNex
 			JobUploadProgressWatcher.Instance.UploadFailed += OnUploadFailed;
 			JobUploadProgressWatcher.Instance.UploadUnknown += OnUploadUnknown;
 
-			Messenger.Default.Register<OpenFileDialogMessage>(this, "bef800f1-0f75-4f75-be8a-20b35d51e6f9", OnOpenFileDialog, false);
+			Messenger.Default.Register<OpenFileDialogMessage>(this, Tokens.OpenFileDialogToken, OnOpenFileDialog, false);
 		}
 
 		/// <summary>
