@@ -150,14 +150,12 @@ namespace RenriNex.ViewModels
       IsLoggingIn = false;
       if (ex != null)
       {
-        // A security configuration error only raises ShowMessage, and then the commands are
-        // requeried as after any other sign-in.
+        // A security configuration error only raises ShowMessage; the commands are then
+        // requeried below as after any other sign-in.
         if (ex is DBDentalShareWindowsSecurityConfigurationException)
         {
           if (ShowMessage != null)
             ShowMessage();
-          CommandManager.InvalidateRequerySuggested();
-          return;
         }
         else if (ex is DBDentalShareAuthentificationException)
         {
