@@ -86,6 +86,8 @@ namespace RenriNex
 
         DentalshareUploadSettings _settings;
         public DentalshareUploadSettings Settings => _settings;
+        // Without a settings file the credentials are not shared with FTP.
+        private bool UseFTPCredentials => _settings?.UseFTPCredentialsForDentalShare == true;
 
 
         string _domain;
@@ -485,15 +487,15 @@ namespace RenriNex
             // the username when the application setting asks for it.
             if (remember)
             {
-                CredentialProvider.SaveCredentials(_settings?.UseFTPCredentialsForDentalShare == true);
+                CredentialProvider.SaveCredentials(UseFTPCredentials);
             }
             else
             {
                 bool keepUsername = ConfigBase.ApplicationSettings.DentalShareKeepUsernameOnSignout;
                 if (keepUsername)
-                    CredentialProvider.SaveUsername(_settings?.UseFTPCredentialsForDentalShare == true);
+                    CredentialProvider.SaveUsername(UseFTPCredentials);
 
-                CredentialProvider.ClearCredentials(_settings?.UseFTPCredentialsForDentalShare == true, keepUsername);
+                CredentialProvider.ClearCredentials(UseFTPCredentials, keepUsername);
             }
 
             // A call made while a login is running only updates the stored credentials and starts
@@ -578,8 +580,8 @@ namespace RenriNex
             // Stored credentials are cleared and then read back, so a username kept by
             // DentalShareKeepUsernameOnSignout shows up again in the provider. LoggedOut is raised
             // only if a login was active.
-            _credentialProvider.ClearCredentials(_settings?.UseFTPCredentialsForDentalShare == true, keepUsername);
-            _credentialProvider.RetrieveCredentials(_settings?.UseFTPCredentialsForDentalShare == true);
+            _credentialProvider.ClearCredentials(UseFTPCredentials, keepUsername);
+            _credentialProvider.RetrieveCredentials(UseFTPCredentials);
 
             if (wasLoggedIn)
             {
